@@ -35,6 +35,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons
             }
         }
 
+        /// <summary>
+        /// A new wrapper over the same function: its value is made again on first use.
+        /// </summary>
+        public LazyFunc<T> Refresh()
+        {
+            return new LazyFunc<T>(_factory);
+        }
+
         public void Reset()
         {
             lock (_lock)

@@ -49,7 +49,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
         /// <summary>
         /// LOGGER
         /// </summary>
-        private static readonly ILog LOG = LogWrapper.LogManager.GetLogger(typeof(OnChangeTriggerMonitorExecuter));
+        private static readonly ILog LOG = LogManager.GetLogger(typeof(OnChangeTriggerMonitorExecuter));
 
         /// <summary>
         /// LogManager

@@ -249,7 +249,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
 						}
 						if (dataUploadItems.ChannelType == DataUploadChannelType.IoT)
 						{
-							_dataUploadToIoTDelegate.DynamicInvoke(sender, string.Empty, string.Empty, dataUploadItems.DataClasses);
+							_dataUploadToIoTDelegate.DynamicInvoke(sender, string.Empty, null, dataUploadItems.DataClasses);
 						}
 					}
 				}

@@ -241,7 +241,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
             MutexSecurity securitySettings = new MutexSecurity();
             securitySettings.AddAccessRule(allowEveryoneRule);
             singleInstanceMutex = new Mutex(false, @"Global\IXVEVO Touchpoint Analytics Client Service Multiple Instance Blocker");
-            singleInstanceMutex.SetAccessControl(securitySettings);
+            try { singleInstanceMutex.SetAccessControl(securitySettings); } catch (PlatformNotSupportedException) { }
         }
 
     }

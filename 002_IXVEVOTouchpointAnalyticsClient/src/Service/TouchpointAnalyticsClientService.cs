@@ -56,6 +56,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
     {
         private static ILog LOG = LogManager.GetLogger(typeof(TouchpointAnalyticsClientService));
         internal const string SERVICE_NAME = "HPTouchpointAnalyticsService";
+        internal const string TOUCHPOINT_ANALYTICS_SERVICE_NAME = SERVICE_NAME;
         private static string OUTPUT_FILE_PATH = Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "serviceoutput.txt");
 
         private const string BUNDLED_CONFIG_HASH = "PL/9LFHFek20QuZwRVLN7RAIH6JiFJJBCOcM4j85tuRKaa02+bwMUz5pHFf577kVeCLvagq5bxqV5H4ISJRbZA==";
@@ -856,7 +857,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
                     }
                     break;
                 case SessionChangeReason.SessionLogoff:
-                    EventLog.WriteEntry("User Logon event fired");
+                    EventLog.WriteEntry("User Logoff event fired");
                     break;
                 default:
                     break;

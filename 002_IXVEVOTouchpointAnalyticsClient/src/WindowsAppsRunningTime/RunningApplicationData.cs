@@ -12,7 +12,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
-using ServiceObjects = IXVEVO.TouchpointTOPAnalyticsWindowsClient.Objects;
 
 namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
 {

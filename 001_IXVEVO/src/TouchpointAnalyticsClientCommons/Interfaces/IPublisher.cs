@@ -5,8 +5,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces
     /// </summary>
     public interface IPublisher<T>
     {
+        string Name { get; }
+
         void Attach(ISubscriber<T> subscriber);
         void Detach(ISubscriber<T> subscriber);
         void Notify();
+
+        /// <summary>A subscriber reports that it has handled the notification.</summary>
+        void OnCompleted(ISubscriber<T> subscriber);
     }
 }

@@ -13,6 +13,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces
         private static readonly ILog LOG = LogManager.GetLogger(typeof(Publisher<T>));
         private readonly List<ISubscriber<T>> _subscribers = new List<ISubscriber<T>>();
 
+        public virtual string Name => GetType().Name;
+
         public void Attach(ISubscriber<T> subscriber)
         {
             lock (_subscribers)
@@ -24,6 +26,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces
         public void Detach(ISubscriber<T> subscriber)
         {
             lock (_subscribers) _subscribers.Remove(subscriber);
+        }
+
+        public virtual void OnCompleted(ISubscriber<T> subscriber)
+        {
+            LOG.Debug($"{subscriber?.GetType().Name} handled the notification of {Name}");
         }
 
         public virtual void Notify()

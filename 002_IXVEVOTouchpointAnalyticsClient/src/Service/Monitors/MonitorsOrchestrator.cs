@@ -4,7 +4,6 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Helper.Resolver;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
 using IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Monitoring;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Properties.Classes;
 using IXVEVO.TouchpointAnalyticsClient.Commons.ServiceProviders.Enums;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces.Monitor;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
@@ -12,11 +11,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Serialization;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Aggregation;
 using IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence;
-using IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Reader;
 using IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Settings;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Monitoring.GroupPolicy;
-using IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transmission;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration.Classes;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -29,7 +24,6 @@ using TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Service.Mo
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using System.Timers;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Utils.Preloader;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Handler;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Helper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.PeriodicMonitorGp.Model;
@@ -55,7 +49,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         private readonly List<MonitorGroup> lstMonitorGroups;
 
         private ConcurrentDictionary<string, LazyFunc<PeriodicMonitorGpProviderTask>> _taskKeyValues = new ConcurrentDictionary<string, LazyFunc<PeriodicMonitorGpProviderTask>>();
-        private bool isNotAligned;
+        private readonly AsyncLocal<bool> isNotAligned = new AsyncLocal<bool>();
         /// <summary>
         /// Sample threshold
         /// </summary>
@@ -633,10 +627,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             try
             {
                 var nextRunTime = DateTime.Now;
-                // This reads the isNotAligned field, which only ever becomes true. After any group
-                // has used NotAligned, every later schedule in this orchestrator falls back to
-                // "now plus N minutes" instead of clock-aligned boundaries.
-                int delayAddup = AddDelayInMillisec(minutes, isNotAligned);
+                // isNotAligned is kept per monitor task, and once its group has used NotAligned,
+                // its later schedules fall back to "now plus N minutes" instead of clock-aligned
+                // boundaries.
+                int delayAddup = AddDelayInMillisec(minutes, isNotAligned.Value);
                 return nextRunTime.AddMilliseconds(delayAddup);
             }
             catch (Exception)
@@ -685,9 +679,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             {
                 case AggregationType.NotAligned:
 
-                    // This sets a shared field for every monitor, not just the one that called it.
-                    // See UpdateTimeSpan.
-                    isNotAligned = true;
+                    // This is set for the calling monitor's task only. See UpdateTimeSpan.
+                    isNotAligned.Value = true;
                     delaytime = AddDelayInMillisec(1);
                     break;
 

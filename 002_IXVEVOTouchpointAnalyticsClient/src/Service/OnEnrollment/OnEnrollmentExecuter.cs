@@ -115,9 +115,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnEnrollment
                     bool currentEnrollmentStatus = Convert.ToBoolean(args?.Value);
 
                     bool cachedEnrollmentStatus = false;
-                    // TryGetValue with a bool out only compiles if _cachedSet exposes bool values;
-                    // when the key is missing the out value is false, so a device with no cache
-                    // file counts as not yet enrolled.
+                    // TryGetValue with a bool out is the Commons.Utils extension over the object
+                    // values; when the key is missing the out value is false, so a device with no
+                    // cache file counts as not yet enrolled.
                     _cachedSet?.TryGetValue("DeviceEnrolled",out cachedEnrollmentStatus);
 
                     // Unenrollment always saves the status and deletes the data folder, even if it
@@ -217,7 +217,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnEnrollment
 
                 if(!string.IsNullOrWhiteSpace(json))
                 {
-                    _agentRegFileInfo?.WriteLine(json,false, true, false);
+                    _agentRegFileInfo?.WriteLine(json,false, true, true);
                 }
             }
             catch (Exception ex)

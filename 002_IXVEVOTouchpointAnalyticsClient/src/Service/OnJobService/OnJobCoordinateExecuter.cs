@@ -78,10 +78,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
             _hander = new OnRequestDataCollectionHandler(LOG, () => { return CanCollect(); }, new LazyFunc<OnRequestDataClassesToCollect>(() =>
             {
                 return new OnRequestDataClassesToCollect(_config.Value.ServiceDataClasses);
-            }), (sender, pkValue, dc) =>
+            }), (string sender, PartitionKeyEnum pkValue, IEnumerable<JObject> dc) =>
             {
                 UploadDataToKinesis(sender, pkValue, dc);
-            }, (sender, jobId, serviceKeyName, dataClasses) =>
+            }, (string sender, string jobId, JobServiceType serviceKeyName, IEnumerable<JObject> dataClasses) =>
             {
                 UploadDataToIoT(sender, jobId, serviceKeyName, dataClasses);
             });
@@ -164,7 +164,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                         return;
                     }
 
-                    var files = this.ArchiveDir?.GetFiles("archieve_data*.dat") ?? new FileInfo[] { };
+                    var files = this.ArchiveDir?.GetFiles("archive_*.dat") ?? new FileInfo[] { };
                     foreach (var fileInfo in files ?? Enumerable.Empty<FileInfo>())
                     {
                         try
@@ -576,7 +576,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                 // Caller names are matched with ordinal, case-sensitive Equals, while the
                 // allowed-executers check below uses Contains.
                 var serviceKeyPair =
-                    this._config?.Value?.JobServiceType
+                    _config?.Value?.JobServiceType
                                         ?.FirstOrDefault(x => x.Value?.ExecuterName?.Equals(callerName) ?? false);
 
                 if (serviceKeyPair == null || (serviceKeyPair?.Value == null))
@@ -898,7 +898,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                 // Each response gets a unique GUID-named file under JsonFile, so concurrent
                 // responses never overwrite each other.
                 var uploadFile = new FileInfo(Path.Combine(this.ExecuterDataDir.FullName, "JsonFile", $"{Guid.NewGuid()}.json") ?? "");
-                var linesWritten = FileSystemUtils.WriteLine(uploadFile, JsonConvert.SerializeObject(payload), false, true, false);
+                var linesWritten = FileSystemUtils.WriteLine(uploadFile, JsonConvert.SerializeObject(payload), false, true, true);
                 if (!linesWritten)
                 {
                     LOG.Warn($"Unable to save data in file '{uploadFile}'");
@@ -1213,7 +1213,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                     return; //Unable to write data
                 }
 
-                if (!(this as IOnRequestDataCollection).CreatePayload(new FileInfo[] { dcDestFile }.ToList(), this._config.Value.ChannelType,
+                if (!(this as IOnRequestDataCollection).CreatePayload(new FileInfo[] { dcDestFile }.ToList(), _config.Value.ChannelType,
                     LOG, out List<FileInfo> dataFilesCreated, out List<FileInfo> dataFilesToBeClean))
                 {
                     LOG.Debug("Unable to create payload fot '" + sender + "'");
@@ -1225,8 +1225,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                     LOG.Debug(string.Format("sending '{0}' to upload SQS", item));
                     // The partition key is recorded in the bin before Enqueue, so it is already
                     // known when the queue picks the file up.
-                    Service.OnRequest.AbsDataUploadSQS.GetInstance(this, this._config.Value).UpdatePartitionKeyToBin(_config.Value.ChannelType, pkValue, item);
-                    Service.OnRequest.AbsDataUploadSQS.GetInstance(this, this._config.Value).Enqueue(item);
+                    Service.OnRequest.AbsDataUploadSQS.GetInstance(this, _config.Value).UpdatePartitionKeyToBin(_config.Value.ChannelType, pkValue, item);
+                    Service.OnRequest.AbsDataUploadSQS.GetInstance(this, _config.Value).Enqueue(item);
                 }
 
                 // Intermediate files are removed only after every created file has been queued. An
@@ -1299,7 +1299,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                         JobId = jobId,
                         JobType = jobType,
                         ServiceKey = "onDemandDataUpload_1.0",
-                        ShouldCompress = jobServiceType.ShouldCompress,
+                        ShouldCompress = jobServiceType?.ShouldCompress ?? _config.Value.ShouldCompress,
                         State = string.Empty,
                         Result = string.Empty
                     };
@@ -1351,7 +1351,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                     }
 
                     LOG.Debug(string.Format("sending '{0}' to upload SQS", item));
-                    Service.OnRequest.AbsDataUploadSQS.GetInstance(this, this._config.Value).Enqueue(item);
+                    Service.OnRequest.AbsDataUploadSQS.GetInstance(this, _config.Value).Enqueue(item);
 
                 }
 

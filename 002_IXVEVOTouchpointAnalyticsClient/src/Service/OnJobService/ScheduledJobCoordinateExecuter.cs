@@ -23,7 +23,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
 {
     public class ScheduledJobCoordinateExecuter : IOnRequestDataCollection, IScheduledJobCloudOpsAction,
                                                     ISubscriber<ProviderConfigResolverPublisher>,
-                                                    IScheduledJobPluginAction
+                                                    IScheduledJobPluginAction, ITechpulseData, IAnalyticsConsentHelper
     {
         private static readonly ILog LOG = LogManager.GetLogger(typeof(ScheduledJobCoordinateExecuter));
         private static readonly object _opsMutex = new object();
@@ -342,7 +342,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                 FileInfo fileInfo = new FileInfo($"{System.IO.Path.Combine(this.ExecuterDataDir.FullName, "JsonFile", $"{Guid.NewGuid()}.json")}");
                 // The response is persisted before queueing, so a failed upload can be retried
                 // later from the file.
-                if (!FileSystemUtils.WriteLine(fileInfo, JsonConvert.SerializeObject(result), false, true, false))
+                if (!FileSystemUtils.WriteLine(fileInfo, JsonConvert.SerializeObject(result), false, true, true))
                 {
                     LOG.Debug($"Unable to save data in file '{fileInfo}'");
                     return false;
@@ -350,8 +350,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
 
                 var config = _config.Value;
                 // This writes the channel type onto the shared config object itself, so every
-                // later reader of _config.Value sees SQS too.
-                config.ChannelType = DataUploadChannelType.SQS;
+                // later reader of _config.Value sees IoT too.
+                config.ChannelType = DataUploadChannelType.IoT;
                 IXVEVO.TouchpointAnalyticsClient.Service.OnRequest.AbsDataUploadSQS.GetInstance(this, config).Enqueue(fileInfo);
                 return true;
             }

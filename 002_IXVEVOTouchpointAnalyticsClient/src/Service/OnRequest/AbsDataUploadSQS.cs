@@ -290,7 +290,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnRequest
                                 _log?.Debug($"IoT :: Preparing payload for file - {fileInfo.FullName}.");
 
                                 payloadPrep = new PayloadPreparationForIoT();
-                                uploader = new UploadPayloadViaIoT(cloudDataType: DataCollectionType.RequestType.ToString().ToLower(), _log);
+                                uploader = new UploadPayloadViaIoT(eventTopicKey: DataCollectionType.RequestType.ToString().ToLower(), _log);
                             }
                             else if (ChannelType == DataUploadChannelType.Kinesis)
                             {

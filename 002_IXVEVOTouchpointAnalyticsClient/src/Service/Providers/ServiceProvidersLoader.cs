@@ -1,4 +1,5 @@
 using IXVEVO.TouchpointAnalyticsClient.Commons;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Providers;
@@ -82,7 +83,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
             dynamic providerList = _taConfig.Value.ReadObject("service.providers");
             if (providerList != null)
             {
-                var jsonList = JObject.FromObject(providerList);
+                JObject jsonList = JObject.FromObject(providerList);
                 foreach (var item in jsonList)
                 {
                     string provider = item.Key?.ToLower();

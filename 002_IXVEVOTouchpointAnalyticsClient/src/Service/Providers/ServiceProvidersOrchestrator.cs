@@ -1,8 +1,5 @@
 using IXVEVO.TouchpointAnalyticsClient.Commons;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Constants;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Error.Model;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Error.Model.Abstract;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Extension.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Helper.Resolver;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;

@@ -3,7 +3,6 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
 using IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
-using IXVEVO.TouchpointAnalyticsClient.Commons.UploadRetry;
 using Newtonsoft.Json;
 using System;
 using System.Linq;

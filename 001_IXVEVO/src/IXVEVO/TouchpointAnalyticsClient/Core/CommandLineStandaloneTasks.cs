@@ -132,7 +132,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                     // here, so false is returned only when Uninstall throws.
                     if (ServiceManager.IsInstalled())
                     {
-                        TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.SERVICE_INSTALLATION_FAILED);
+                        TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.SERVICE_UNINSTALL_FAILED);
                     }
                 }
                 catch (Exception)

@@ -95,6 +95,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             }
         }
 
-        private static IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper.ILog LOG = IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper.LogManager.GetLogger(typeof(Program));
+        private static IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper.ILog LOG = IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper.LogManager.GetLogger(typeof(PowerOptimizations));
     }
 }

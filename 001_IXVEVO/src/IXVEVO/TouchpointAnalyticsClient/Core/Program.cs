@@ -534,7 +534,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                         if (!SystemManager.Instance.NotifyCoreStatus())
                         {
                             LOG.Info("System is shutting down not running providers and exiting application. ");
-                            TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.SUCCESS, false, ignoreInterfaceDisposal: true);
+                            TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.SUCCESS, false);
 
                             return;
                         }
@@ -589,7 +589,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                     if (!SystemManager.Instance.NotifyCoreStatus())
                     {
                         LOG.Info("system is shutting down not running providers and exiting application.");
-                        TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.SUCCESS, false, ignoreInterfaceDisposal: true);
+                        TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.SUCCESS, false);
 
                         return;
                     }

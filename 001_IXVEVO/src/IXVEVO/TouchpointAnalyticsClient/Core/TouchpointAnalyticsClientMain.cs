@@ -146,8 +146,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             // The Global\ prefix makes the mutex visible across all logon sessions, so only one
             // instance runs per machine, not per session. It is created unowned; ownership is
             // taken later with WaitOne.
-            singleInstanceMutex = new Mutex(false, "Global\\IXVEVO Touchpoint Analytics Client Multiple Instance Blocker");
-            singleInstanceMutex.SetAccessControl(mutexSecurity);
+            singleInstanceMutex = new Mutex(false, "Global\\IXVEVO Touchpoint Analytics Client Multiple Instance Blocker", out _, mutexSecurity);
         }
         #endregion
 
@@ -190,7 +189,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                 dict = dict ?? new Dictionary<string, string>();
                 IEnumerable<KeyValuePair<string, string>> dlls = dict;
                 LOG.Debug($"Input file count :: [{dict.Count}]");
-                LOG.Debug($"Input Data :: [{JsonConverter.SerializeObject(dict)}]");
+                LOG.Debug($"Input Data :: [{Newtonsoft.Json.JsonConvert.SerializeObject(dict)}]");
                 foreach (KeyValuePair<string, string> dll in dlls ?? Enumerable.Empty<KeyValuePair<string, string>>())
                 {
                     var path = Path.Combine(dir, dll.Key);
@@ -323,7 +322,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             // "--set-account <name>" and nothing else, this call exits after storing the name.
             UpdateAccountNameIfNeeded(argumentList);
 
-            Program programStartClient = new Program(args: args, native: true, optC: true, optK: true);
+            Program programStartClient = new Program(args: args);
             programStartClient.Run();
 
             // A Mutex must be released on the thread that acquired it, so this stays in Main after
@@ -450,8 +449,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             WriteLog(message, (int)WindowsEventCodes.HpLogUnresolvedResource);
             EventLogUtils.WriteEntryInEvents(message,
                                              EventLogEntryType.Error,
-                                             (WindowsEventCodes)WindowsEventCodes.HpLogUnhandledException,
-                                             nameof(WindowsEventCodes.HpLogUnhandledException),
+                                             (WindowsEventCodes)WindowsEventCodes.HpLogUnresolvedResource,
+                                             nameof(WindowsEventCodes.HpLogUnresolvedResource),
                                              EventLogEntryType.Error);
             TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.UNRESOLVED_RESOURCE);
             return null;
@@ -474,8 +473,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             WriteLog(message, (int)WindowsEventCodes.HpLogUnhandledException);
             EventLogUtils.WriteEntryInEvents(message,
                                              EventLogEntryType.Error,
-                                             (WindowsEventCodes)WindowsEventCodes.HpLogUnresolvedResource,
-                                             nameof(WindowsEventCodes.HpLogUnresolvedResource),
+                                             (WindowsEventCodes)WindowsEventCodes.HpLogUnhandledException,
+                                             nameof(WindowsEventCodes.HpLogUnhandledException),
                                              EventLogEntryType.Error);
             TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.UNHANDLED_EXCEPTION);
         }

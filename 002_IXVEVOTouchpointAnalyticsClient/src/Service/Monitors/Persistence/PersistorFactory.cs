@@ -163,15 +163,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
                         {
                             retryFi.Delete();
                         }
-                        // Upload and removal happen only when the combined file was written; the
-                        // source files are already gone at this point, so their data lives only in
-                        // the combined file.
+                        // Upload happens only when the combined file was written, and removal only
+                        // when the upload succeeded; the source files are already gone at this point,
+                        // so their data lives only in the combined file, merged again on a later run.
                         if (IOHandler.PersistText(retryFi.DirectoryName + "\\", retryFi.Name, Convert.ToString(eventObj), false))
                         {
                             var uploader = new TouchpointAnalyticsClient.API.Cloud.CloudUploaderHandler();
                             uploader.Authenticate();
-                            uploader.Process(new List<FileInfo>() { retryFi }, true);
-                            dynAggCreator.Delete(retryFi.FullName);
+                            if (uploader.Process(new List<FileInfo>() { retryFi }, true))
+                                dynAggCreator.Delete(retryFi.FullName);
                         }
                     }
                 }

@@ -39,10 +39,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                     "] aggregated values availables. Minimum expected: [" +
                     _monitorGroupTransferData.ToString() + "]. Content will be transfered");
 
-                // The returned history path and payload are discarded, so TransferObjects is never
-                // reached from here. Building the objects still writes the history files and
-                // deletes the aggregate files.
-                CreateObjectsToTransfer(monitor, monitorGroup, aggFilesToProcess, aggType);
+                // Building the objects writes the history file and deletes the aggregate files; the
+                // history file and payload are then sent.
+                TransferObjects(CreateObjectsToTransfer(monitor, monitorGroup, aggFilesToProcess, aggType), monitor);
                 return;
             }
             LOG.Info("Not enought aggegation Transfer Data. Minimum needed [" + _monitorGroupTransferData.ToString() +
@@ -122,10 +121,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                     LOG.Error("Unable to mark file [" + aggFile + "] for schedule. Reason: " + e.Message);
                     break;
                 }
-                // Each queued task sends the same content, and after success it tries to delete
-                // the whole original path list. Those paths were already renamed, so the deletes
-                // are expected to fail.
-                sendToCloudTask = new Task(() => { SynchedSendToCloud(aggFiles, aggContent, monitorName); });
+                // Each queued task sends the same content, and after success it deletes the file
+                // it renamed.
+                sendToCloudTask = new Task(() => { SynchedSendToCloud(new[] { auxAggFileId }, aggContent, monitorName); });
                 SendWithDelay(sendToCloudTask);
             }
         }

@@ -39,14 +39,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
             List<JToken> processesTopCpu = GetAggEventJObjectOrderBy(_inputs, topCpuMetricName) ?? new List<JToken>();
 
             List<JToken> processes = new List<JToken>();
-            processes.AddRange(processesTopMem);
-            processes.AddRange(processesTopCpu);
-
-            // add in final payload
-            processes = UpdateAggEventRank(processes, topMemMetricName, topMemMetricRank) ?? new List<JToken>();
-            // Rank properties are written into the JTokens themselves, so both rank passes and the
-            // inputs share the same objects and the last write per token wins.
-            processes = UpdateAggEventRank(processes, topCpuMetricName, topCpuMetricRank) ?? new List<JToken>();
+            // Each top list is ranked on its own metric; the rank properties are written into the
+            // JTokens themselves, so a process in both lists carries both ranks.
+            processes.AddRange(UpdateAggEventRank(processesTopMem, topMemMetricName, topMemMetricRank) ?? new List<JToken>());
+            processes.AddRange(UpdateAggEventRank(processesTopCpu, topCpuMetricName, topCpuMetricRank) ?? new List<JToken>());
 
             // considering only unique entries.
             processes.AddRange(GetTaTmProcesses(processes) ?? new List<JToken>());

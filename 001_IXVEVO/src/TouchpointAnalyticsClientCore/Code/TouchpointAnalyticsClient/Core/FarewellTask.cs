@@ -1,8 +1,6 @@
 using Newtonsoft.Json.Linq;
 using IXVEVO.TouchpointAnalyticsClient.API.Cloud;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Dal;
 using IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Normalizers;
 using System;
 using IXVEVO.TouchpointAnalyticsClient.Commons.KinesisCloudConfig;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
@@ -10,7 +8,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using System.IO;
 using IXVEVO.TouchpointAnalyticsClient.Core;
 using IXVEVO.TouchpointAnalyticsClient.DataClasses.DeviceConsent;
-using static IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils;
+using IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils;
 
 namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core
 {

@@ -83,9 +83,8 @@ namespace TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Driver
                         }
                         else
                         {
-                            // "\r\n" is the Windows Environment.NewLine, so this matches the split
-                            // above.
-                            fileList = fileList + "\r\n" + fileName;
+                            // Environment.NewLine, so this matches the split above.
+                            fileList = fileList + Environment.NewLine + fileName;
                         }
                     }
                 }
@@ -105,7 +104,7 @@ namespace TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Driver
 
             catch (Exception ex)
             {
-                string errMsg = m_className + " copy Dump Files : {0}" + ex.Message;
+                string errMsg = m_className + " copy Dump Files : " + ex.Message;
                 m_log.Error(errMsg);
                 EventLogUtils.WriteEntryInEvents(errMsg, EventLogEntryType.Information,
                     WindowsEventCodes.Provider_Information, m_className, EventLogEntryType.Error);

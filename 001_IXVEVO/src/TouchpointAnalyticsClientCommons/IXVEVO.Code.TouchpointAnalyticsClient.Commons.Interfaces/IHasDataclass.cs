@@ -1,0 +1,10 @@
+namespace IXVEVO.Code.TouchpointAnalyticsClient.Commons.Interfaces
+{
+    /// <summary>
+    /// Something that collects one data class.
+    /// </summary>
+    public interface IHasDataclass
+    {
+        string DataClassKey { get; }
+    }
+}
