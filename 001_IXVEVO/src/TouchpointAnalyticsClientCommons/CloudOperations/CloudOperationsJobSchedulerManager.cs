@@ -115,8 +115,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.CloudOperations
                     Jobs().RemoveAll(j => string.Equals(j.JobId, job.JobId, StringComparison.OrdinalIgnoreCase));
                     Jobs().Add(job);
                     Save();
+                    LOG.Info($"Scheduled job {job.JobId} ({job.JobType}) first due at {job.NextRunUtc:o}, every {job.IntervalMinutes} minute(s)");
                 }
-                LOG.Info($"Scheduled job {job.JobId} ({job.JobType}) first due at {job.NextRunUtc:o}, every {job.IntervalMinutes} minute(s)");
                 Start();
                 return true;
             }

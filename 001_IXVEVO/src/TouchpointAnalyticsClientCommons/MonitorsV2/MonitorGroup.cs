@@ -30,7 +30,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.MonitorsV2
         public const int MaxHistoryFileSize = 10485760;
         public const string SamplesFileName = "samples.dat";
 
-        public static readonly string DataFolder = Path.Combine(TouchpointAnalyticsClientConstants.MONITOR_DATA_FOLDER, "MonitorsV2");
+        public static readonly string DataFolder = Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "MonitorsV2");
         public static readonly string HistoryFolder = Path.Combine(TouchpointAnalyticsClientConstants.HistoryFolder, "MonitorsV2");
 
         private readonly object _lock = new object();
