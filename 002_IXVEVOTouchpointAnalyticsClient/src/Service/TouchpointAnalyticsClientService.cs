@@ -69,6 +69,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
         private GraphicsProviderCommunicationServer _graphicsProviderCommunicationServer;
         private ThermalProviderCommunicationServer _thermalProviderCommunicationServer;
         private ServiceMonitorOrchestratorImpl _monitorOrchestrator;
+        private OnRequest.OnRequestDataCollectionOrchestrator _onRequestOrchestrator;
         private InternalAppCommunicationTestServer _internalAppTestServer;
         private IContainer components;
         private string ClientServiceName => "TouchpointAnalyticsClientService";
@@ -242,6 +243,25 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
                         _monitorOrchestrator.AttachOrchestrator(new WindowsAppsRunningTimeOrchestrator());
                         _monitorOrchestrator.AttachOrchestrator(new CaaSOrchestrator());
                         _monitorOrchestrator.AttachOrchestrator(new HPExternalAppOrchestrator());
+                    }, _cTokenSource);
+
+                    // The on-request executers register their events here and follow the
+                    // configuration; the resolver's notification below starts the ones that listen to it.
+                    TimeMethod(() =>
+                    {
+                        _onRequestOrchestrator = new OnRequest.OnRequestDataCollectionOrchestrator(_cTokenSource);
+                        _onRequestOrchestrator.AttachOrchestrator(OnChange.OnChangeExecuter.Instance);
+                        _onRequestOrchestrator.AttachOrchestrator(OnEnrollment.OnEnrollmentExecuter.Instance);
+                        _onRequestOrchestrator.AttachOrchestrator(OnChangeTrigger.OnChangeTriggerMonitorExecuter.ServiceInstance);
+                        _onRequestOrchestrator.AttachOrchestrator(OnJobService.OnJobCoordinateExecuter.Instance);
+                        _onRequestOrchestrator.AttachOrchestrator(OnJobService.ScheduledJobCoordinateExecuter.Instance);
+                        _onRequestOrchestrator.RegisterEvents();
+                        TaConfigurationFile.Instance.Attach(OnChange.OnChangeExecuter.Instance);
+                        TaConfigurationFile.Instance.Attach(OnEnrollment.OnEnrollmentExecuter.Instance);
+                        OnChangeTrigger.OnChangeTriggerMonitorExecuter.ServiceInstance.AttachToProviderConfigResolverPublisher();
+                        OnJobService.OnJobCoordinateExecuter.Instance.AttachToProviderConfigResolverPublisher();
+                        OnJobService.ScheduledJobCoordinateExecuter.Instance.AttachToProviderConfigResolverPublisher();
+                        ProviderConfigResolverPublisher.Instance.Attach(new RealTime.RealTimePayloadUploadManager());
                     }, _cTokenSource);
 
                     TimeMethod(() =>
@@ -672,6 +692,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
                         _monitorOrchestrator?.StopOrchestrator();
                         LOG.Debug("[MonitorOrchestrator] stopped.");
                     });
+
+                    TimeMethodOnStop(() => _onRequestOrchestrator?.UnRegisterEvents());
 
                     TimeMethodOnStop(() =>
                     {
