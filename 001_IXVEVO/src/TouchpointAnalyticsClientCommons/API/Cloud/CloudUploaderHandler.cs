@@ -184,7 +184,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
         {
             try
             {
-                return Put(config, File.ReadAllText(file.FullName), file.Name);
+                return Put(config, FileSystemUtils.ReadLineWithPermission(file, true, true), file.Name);
             }
             catch (Exception ex)
             {
