@@ -290,6 +290,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
                         {
                             _monitorOrchestrator.LoadAndStartOrchestrator();
                             _monitorOrchestrator.WaitOrchestratorTaskAndNotify();
+                            // The on-change senders the monitors attached while loading are registered as the configuration says.
+                            OnChange.OnChangeExecuter.Instance.Notified(TaConfigurationFile.Instance);
                         }
                         catch (Exception)
                         {

@@ -178,7 +178,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.CloudOperations
             if (_jobs == null)
             {
                 string content = FileSystemUtils.ReadLineWithPermission(JobsFile, true, true);
-                _jobs = string.IsNullOrWhiteSpace(content) ? new List<ScheduledJob>() : JsonConvert.DeserializeObject<List<ScheduledJob>>(content) ?? new List<ScheduledJob>();
+                try
+                {
+                    _jobs = string.IsNullOrWhiteSpace(content) ? new List<ScheduledJob>() : JsonConvert.DeserializeObject<List<ScheduledJob>>(content) ?? new List<ScheduledJob>();
+                }
+                catch (JsonException ex)
+                {
+                    // An unreadable file (written with another key, or damaged) would otherwise stop all scheduling.
+                    LOG.Warn($"Unreadable {JobsFile.FullName}, starting with no scheduled job :: {ex.Message}");
+                    _jobs = new List<ScheduledJob>();
+                }
             }
             return _jobs;
         }

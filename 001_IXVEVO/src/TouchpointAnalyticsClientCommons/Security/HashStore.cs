@@ -80,12 +80,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Security
             }
         }
 
-        // Called by reflection from the Core's exit path.
+        // Called by reflection from the Core's exit path. Once the data folder is gone (--uninstall deleted
+        // it) there is nothing left to keep hashes of, and the folder is not made again.
         internal void Save()
         {
             lock (_hashes)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(TouchpointAnalyticsClientConstants.HashStoreFilePath));
+                if (!Directory.Exists(Path.GetDirectoryName(TouchpointAnalyticsClientConstants.HashStoreFilePath))) return;
                 File.WriteAllText(TouchpointAnalyticsClientConstants.HashStoreFilePath, CryptoUtils.EncryptString(JsonConvert.SerializeObject(_hashes)));
             }
         }

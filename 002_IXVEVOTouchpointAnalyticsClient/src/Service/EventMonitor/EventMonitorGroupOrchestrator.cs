@@ -391,6 +391,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor
                                 {
                                     eventMontitorTask.MonitorDCTasks = monitorTasks;
                                     eventMonitorTasks.Add(eventMontitorTask);
+                                    // The publisher is also an on-change sender of its subscribers' data class.
+                                    OnChange.OnChangeEventRegistration.Instance.AttachNotificationSender(eventPublisher);
                                 }
                             }
                             catch (Exception ex)

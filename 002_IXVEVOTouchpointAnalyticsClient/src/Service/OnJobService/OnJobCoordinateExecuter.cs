@@ -1160,12 +1160,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                                 runningThread.Start();
 
                                 // Join waits at most jobServiceType.Timeout. If the plugin has not
-                                // returned by then, the thread is aborted. This wait happens
-                                // inside the lock on jobTypeKey, so the next job of the same type
-                                // starts only after this one ends or is aborted.
+                                // returned by then, the thread is aborted and the job reported as
+                                // an ERROR. This wait happens inside the lock on jobTypeKey, so the
+                                // next job of the same type starts only after this one ends or is
+                                // aborted.
                                 if (!(runningThread.Join(jobServiceType.Timeout)))
                                 {
                                     runningThread.Abort();
+                                    SendResponseToServer(item.Value.ShadowName, item.Value.JobId, IoTJobResponseStatus.ERROR.ToString(), "Timed out");
                                 }
                             }
                         }

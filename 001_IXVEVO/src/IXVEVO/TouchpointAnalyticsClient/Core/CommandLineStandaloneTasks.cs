@@ -237,13 +237,21 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             // GPU processes and JSON are cleared before the service starts, so the new processes
             // are created without the old file.
             CleanGPUClientInfo();
-            ServiceManager.Start(args);
+            // A service that fails to start must not leave HEP monitoring suspended: resume it all the same.
+            try
+            {
+                ServiceManager.Start(args);
+            }
+            catch (Exception e)
+            {
+                LOG.Error("Unable to start the service :: " + e.Message);
+            }
 
             String cleanPC = TaInstallerUtils.PRODUCT_CODE.Replace("{", "");
             cleanPC = cleanPC.Replace("}", "");
 
             HEPHelper hepHelper = new HEPHelper();
-            // Monitoring is resumed only after the service has started, mirroring PrepareUpdate.
+            // Monitoring is resumed after the service start, mirroring PrepareUpdate.
             if (hepHelper.Connect(cleanPC))
             {
                 hepHelper.ResumeMonitoring();

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using IXVEVO.Code.TouchpointAnalyticsClient.Commons.Interfaces;
 using IXVEVO.TouchpointAnalyticsClient.API.History;
 using IXVEVO.TouchpointAnalyticsClient.Commons.EventMonitor.Enums;
 using IXVEVO.TouchpointAnalyticsClient.Commons.EventMonitor.Settings;
 using IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper;
+using IXVEVO.TouchpointAnalyticsClient.Commons.OnChange;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Providers.EventMonitor;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
@@ -20,8 +22,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.EventMonitor.Publisher
     /// subscriber for its data. Data that differs from the subscriber's last snapshot
     /// (<see cref="SnapshotFolder"/>\&lt;subscriber&gt;.dat, encrypted) becomes its new snapshot and is recorded
     /// in the subscriber's history file (<see cref="HistoryFolder"/>\&lt;subscriber&gt;.json).
+    /// As an on-change sender it also hands the changed data of its data class to the receivers of
+    /// <see cref="SendNotification"/>.
     /// </summary>
-    public abstract class EventMonitorPublisher
+    public abstract class EventMonitorPublisher : IOnChangeNotificationSender
     {
         private static readonly ILog LOG = LogManager.GetLogger(typeof(EventMonitorPublisher));
         private static readonly object PublishLock = new object();
@@ -29,6 +33,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.EventMonitor.Publisher
         public const int MaxHistoryFileSize = 10485760;
         public static readonly string SnapshotFolder = Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "EventMonitor", "Snapshots");
         public static readonly string HistoryFolder = Path.Combine(TouchpointAnalyticsClientConstants.HistoryFolder, "EventMonitor");
+        public static readonly string OnChangeFolder = Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "EventMonitor", "OnChange");
 
         private readonly object _lock = new object();
         private readonly List<IEventMonitorGroup> _subscriptions = new List<IEventMonitorGroup>();
@@ -43,6 +48,27 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.EventMonitor.Publisher
         public PublisherSetting Setting { get; }
 
         public MonitorType Type { get; }
+
+        /// <summary>
+        /// Its name as an on-change sender: its kind and the monitor model it serves.
+        /// </summary>
+        public string Name => $"{GetType().Name}_{Setting?.MonitorModel}";
+
+        /// <summary>
+        /// The data class it sends on change: that of its first subscriber whose class carries a [DataClassKey];
+        /// null while it has none.
+        /// </summary>
+        public Type DataClassType
+        {
+            get { lock (_lock) return _subscriptions.Select(s => s.GetType()).FirstOrDefault(t => t.GetDataClassKeyValue() != null); }
+        }
+
+        /// <summary>
+        /// Raised after a change with the data files written for it: per changed subscriber of the
+        /// <see cref="DataClassType"/>'s data class, its data as a <see cref="SenderMessageDataModel"/> (encrypted)
+        /// in <see cref="OnChangeFolder"/>.
+        /// </summary>
+        public event OnChangeNotificationHandler SendNotification;
 
         public bool IsRegistered
         {
@@ -163,6 +189,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.EventMonitor.Publisher
                 subscribers = _subscriptions.ToArray();
             }
 
+            string onChangeKey = DataClassType.GetDataClassKeyValue();
+            var onChangeFiles = new List<FileInfo>();
             lock (PublishLock)
             {
                 foreach (var subscriber in subscribers)
@@ -195,12 +223,24 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.EventMonitor.Publisher
                         };
                         new HistoryFile(HistoryPath(subscriber), data.GetType(), name, MaxHistoryFileSize).Append(record);
                         LOG.Info($"[{GetType().Name}] [{name}] change recorded");
+
+                        string key = subscriber.GetType().GetDataClassKeyValue();
+                        var onChangeFile = new FileInfo(Path.Combine(OnChangeFolder, $"{name}_{Guid.NewGuid():N}.dat"));
+                        if (SendNotification != null && key != null && key == onChangeKey &&
+                            onChangeFile.WriteLine(JsonConvert.SerializeObject(new SenderMessageDataModel { DataClassKey = key, Data = new List<JToken> { current } }), false, false, true))
+                        {
+                            onChangeFiles.Add(onChangeFile);
+                        }
                     }
                     catch (Exception ex)
                     {
                         LOG.Error($"[{GetType().Name}] [{name}] unable to publish the change", ex);
                     }
                 }
+            }
+            if (onChangeFiles.Count > 0)
+            {
+                SendNotification?.Invoke(this, new OnChangeEventsArgs(onChangeFiles));
             }
         }
     }

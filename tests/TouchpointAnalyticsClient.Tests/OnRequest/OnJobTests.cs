@@ -1,0 +1,137 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using IXVEVO.TouchpointAnalyticsClient.Commons.CloudOperations;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Helper.Resolver;
+using IXVEVO.TouchpointAnalyticsClient.Commons.IoTManagement;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
+using IXVEVO.TouchpointAnalyticsClient.Commons.TechpulseJobServices;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
+using IXVEVO.TouchpointAnalyticsClient.Service.OnJobService;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static TouchpointAnalyticsClient.Tests.OnRequest.OnRequestEnvironment;
+
+namespace TouchpointAnalyticsClient.Tests.OnRequest
+{
+    public class OnJobTests
+    {
+        // Jobs of type "onRequestTestJob" run on the test plug-in's executer for at most 5 seconds, their data goes over
+        // IoT; those of type "missingExecuterJob" name an executer that is not installed.
+        private const string JobConfiguration = @"{'onJobService': {'enable': true, 'whitelistedTenantId': ['*'], 'channelType': 'IoT',
+            'jobServiceType': {'onRequestTestJob': {'executerName': 'OnRequestTestJobExecuter', 'timeout': '00:00:05', 'channelType': 'IoT'},
+                               'missingExecuterJob': {'executerName': 'NoSuchExecuter'}}}}";
+
+        public OnJobTests()
+        {
+            InstallPlugins(Path.Combine(TouchpointAnalyticsClientConstants.ExternalAppData, "OnRequestTests"));
+            Configure(JobConfiguration);
+        }
+
+        // A job document as the cloud sends it: its desired state, on the shadow "shadow-<id>".
+        private static JObject Job(string id, JObject desired, string jobType = "onRequestTestJob")
+        {
+            desired["id"] = id;
+            desired["jobType"] = jobType;
+            desired["serviceKey"] = "onRequestTest_1.0";
+            return new JObject { ["shadowName"] = "shadow-" + id, ["state"] = new JObject { ["desired"] = desired } };
+        }
+
+        // The states of the job published on the topic, in order.
+        private static string[] States(string topic, string jobId) =>
+            IoTMessages(topic).Select(m => m["data"]).Where(d => (string)d["jobId"] == jobId).Select(d => (string)d["state"]).ToArray();
+
+        private static OnJobCoordinateExecuter RegisteredOneTimeJobs()
+        {
+            var executer = OnJobCoordinateExecuter.Instance;
+            executer.Notified(ProviderConfigResolverPublisher.Instance); // the configuration as the resolver hands it on
+            Assert.True(executer.RegisterEvents());
+            return executer;
+        }
+
+        [Fact]
+        public void OneTimeJobRunsOnThePluginReportsItsStatesAndUploadsItsData()
+        {
+            RegisteredOneTimeJobs();
+            string id = Guid.NewGuid().ToString(), marker = Guid.NewGuid().ToString();
+
+            DropJob(id, Job(id, new JObject { ["data"] = marker }));
+
+            Assert.True(WaitFor(() => States("onjobservice", id).Length == 2));
+            Assert.Equal(new[] { "INPROCESS", "FINISHED" }, States("onjobservice", id));
+            Assert.Contains(marker, IoTMessages("onjobservice").Last(m => (string)m["data"]["jobId"] == id).ToString());
+            Assert.Equal(IoTJobResponseStatus.FINISHED, JobServiceCachingBinManager.Instance.GetIoTJobDesiredPayload(id).JobStatus);
+        }
+
+        [Fact]
+        public void JobThatOverrunsItsTimeoutIsReportedAsAnError()
+        {
+            RegisteredOneTimeJobs();
+            string id = Guid.NewGuid().ToString();
+
+            DropJob(id, Job(id, new JObject { ["hang"] = true }));
+
+            Assert.True(WaitFor(() => States("onjobservice", id).Length == 2));
+            Assert.Equal(new[] { "INPROCESS", "ERROR" }, States("onjobservice", id));
+            Assert.Equal(IoTJobResponseStatus.ERROR, JobServiceCachingBinManager.Instance.GetIoTJobDesiredPayload(id).JobStatus);
+        }
+
+        [Fact]
+        public void WithdrawnJobIsReportedCanceledAndItsShadowDeleted()
+        {
+            RegisteredOneTimeJobs();
+            string id = Guid.NewGuid().ToString();
+            DropJob(id, Job(id, new JObject(), "missingExecuterJob"));
+            Assert.True(WaitFor(() => JobServiceCachingBinManager.Instance.GetIoTJobDesiredPayload(id) != null));
+            Assert.Equal(IoTJobResponseStatus.NEW, JobServiceCachingBinManager.Instance.GetIoTJobDesiredPayload(id).JobStatus);
+
+            DropJob(id + "-withdrawn", new JObject { ["jobId"] = id, ["shadowName"] = "shadow-" + id });
+
+            Assert.True(WaitFor(() => States("onjobservice", id).Contains("CANCELED")));
+            Assert.Contains(IoTMessages("shadow_delete"), m => (string)m["shadowName"] == "shadow-" + id);
+        }
+
+        [Fact]
+        public void ScheduledJobRunsOnThePluginAtItsTimeAndItsResponseIsUploaded()
+        {
+            var executer = ScheduledJobCoordinateExecuter.Instance;
+            executer.Notified(ProviderConfigResolverPublisher.Instance);
+            Assert.True(executer.RegisterEvents());
+            string id = Guid.NewGuid().ToString(), marker = Guid.NewGuid().ToString();
+            DateTime due = DateTime.UtcNow.AddSeconds(3);
+            var scheduler = CloudOperationsJobSchedulerManager.Instance;
+            Func<JToken> scheduled = () => // the job as the scheduler keeps it
+            {
+                string jobs = FileSystemUtils.ReadLineWithPermission(Path.Combine(TouchpointAnalyticsClientConstants.OnJobServiceDirInfo.FullName, "ScheduledJobs.dat"), true, true);
+                return jobs != null && jobs.TrimStart().StartsWith("[") ? JArray.Parse(jobs).FirstOrDefault(j => (string)j["JobId"] == id) : null;
+            };
+
+            DropJob(id, Job(id, new JObject { ["data"] = marker, ["schedule"] = new JObject { ["startTime"] = due.ToString("o") } }));
+
+            Assert.True(WaitFor(() => scheduled() != null));
+            scheduler.Execute(); // the scheduler's look before the job's time
+            Assert.Equal(JTokenType.Date, scheduled()["NextRunUtc"].Type);
+            Thread.Sleep(due - DateTime.UtcNow + TimeSpan.FromMilliseconds(100));
+            scheduler.Execute();
+            Assert.Equal(JTokenType.Null, scheduled()["NextRunUtc"].Type);
+            Assert.True(WaitFor(() => IoTMessages("scheduled_jobs").Select(m => m["data"])
+                .Any(d => (string)d["jobId"] == id && (string)d["state"] == "FINISHED" && (string)d["result"] == marker)));
+        }
+
+        [Fact]
+        public void JobsAreNotRunWhenTheConfigurationDisablesThem()
+        {
+            Configure("{'onJobService': {'enable': false}}");
+            OnJobCoordinateExecuter.Instance.Notified(ProviderConfigResolverPublisher.Instance);
+            ScheduledJobCoordinateExecuter.Instance.Notified(ProviderConfigResolverPublisher.Instance);
+
+            Assert.False(OnJobCoordinateExecuter.Instance.RegisterEvents());
+            Assert.False(ScheduledJobCoordinateExecuter.Instance.RegisterEvents());
+
+            Configure("{'onJobService': {'enable': true, 'whitelistedTenantId': ['no-such-tenant']}}");
+            OnJobCoordinateExecuter.Instance.Notified(ProviderConfigResolverPublisher.Instance);
+            Assert.False(OnJobCoordinateExecuter.Instance.CanCollect());
+        }
+    }
+}
