@@ -38,28 +38,26 @@ namespace TouchpointAnalyticsClient.Tests.OnRequest
             return new JObject { ["shadowName"] = "shadow-" + id, ["state"] = new JObject { ["desired"] = desired } };
         }
 
-        // The states of the job published on the topic, in order.
-        private static string[] States(string topic, string jobId) =>
-            IoTMessages(topic).Select(m => m["data"]).Where(d => (string)d["jobId"] == jobId).Select(d => (string)d["state"]).ToArray();
+        // The states of the one-time job published back, in order.
+        private static string[] States(string jobId) =>
+            IoTMessages("onjobservice").Select(m => m["data"]).Where(d => (string)d["jobId"] == jobId).Select(d => (string)d["state"]).ToArray();
 
-        private static OnJobCoordinateExecuter RegisteredOneTimeJobs()
+        private static void RegisterOneTimeJobs()
         {
-            var executer = OnJobCoordinateExecuter.Instance;
-            executer.Notified(ProviderConfigResolverPublisher.Instance); // the configuration as the resolver hands it on
-            Assert.True(executer.RegisterEvents());
-            return executer;
+            OnJobCoordinateExecuter.Instance.Notified(ProviderConfigResolverPublisher.Instance); // the configuration as the resolver hands it on
+            Assert.True(OnJobCoordinateExecuter.Instance.RegisterEvents());
         }
 
         [Fact]
         public void OneTimeJobRunsOnThePluginReportsItsStatesAndUploadsItsData()
         {
-            RegisteredOneTimeJobs();
+            RegisterOneTimeJobs();
             string id = Guid.NewGuid().ToString(), marker = Guid.NewGuid().ToString();
 
             DropJob(id, Job(id, new JObject { ["data"] = marker }));
 
-            Assert.True(WaitFor(() => States("onjobservice", id).Length == 2));
-            Assert.Equal(new[] { "INPROCESS", "FINISHED" }, States("onjobservice", id));
+            Assert.True(WaitFor(() => States(id).Length == 2));
+            Assert.Equal(new[] { "INPROCESS", "FINISHED" }, States(id));
             Assert.Contains(marker, IoTMessages("onjobservice").Last(m => (string)m["data"]["jobId"] == id).ToString());
             Assert.Equal(IoTJobResponseStatus.FINISHED, JobServiceCachingBinManager.Instance.GetIoTJobDesiredPayload(id).JobStatus);
         }
@@ -67,20 +65,20 @@ namespace TouchpointAnalyticsClient.Tests.OnRequest
         [Fact]
         public void JobThatOverrunsItsTimeoutIsReportedAsAnError()
         {
-            RegisteredOneTimeJobs();
+            RegisterOneTimeJobs();
             string id = Guid.NewGuid().ToString();
 
             DropJob(id, Job(id, new JObject { ["hang"] = true }));
 
-            Assert.True(WaitFor(() => States("onjobservice", id).Length == 2));
-            Assert.Equal(new[] { "INPROCESS", "ERROR" }, States("onjobservice", id));
+            Assert.True(WaitFor(() => States(id).Length == 2));
+            Assert.Equal(new[] { "INPROCESS", "ERROR" }, States(id));
             Assert.Equal(IoTJobResponseStatus.ERROR, JobServiceCachingBinManager.Instance.GetIoTJobDesiredPayload(id).JobStatus);
         }
 
         [Fact]
         public void WithdrawnJobIsReportedCanceledAndItsShadowDeleted()
         {
-            RegisteredOneTimeJobs();
+            RegisterOneTimeJobs();
             string id = Guid.NewGuid().ToString();
             DropJob(id, Job(id, new JObject(), "missingExecuterJob"));
             Assert.True(WaitFor(() => JobServiceCachingBinManager.Instance.GetIoTJobDesiredPayload(id) != null));
@@ -88,7 +86,7 @@ namespace TouchpointAnalyticsClient.Tests.OnRequest
 
             DropJob(id + "-withdrawn", new JObject { ["jobId"] = id, ["shadowName"] = "shadow-" + id });
 
-            Assert.True(WaitFor(() => States("onjobservice", id).Contains("CANCELED")));
+            Assert.True(WaitFor(() => States(id).Contains("CANCELED")));
             Assert.Contains(IoTMessages("shadow_delete"), m => (string)m["shadowName"] == "shadow-" + id);
         }
 

@@ -23,14 +23,15 @@ namespace TouchpointAnalyticsClient.Tests.OnRequest
     {
         public static string BrokerFolder => Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "IoTBroker");
 
-        /// <summary>Takes the bundled configuration with <paramref name="sections"/> merged in, as the service does a new one.</summary>
+        /// <summary>
+        /// Takes the bundled configuration with <paramref name="sections"/> merged in, as the service takes a new one, on a
+        /// device deployed by TPM with the analytics consent.
+        /// </summary>
         public static void Configure(string sections)
         {
-            DebugLog.Init();
             var config = JObject.Parse(File.ReadAllText(TaConfigDownloader.BundledFilePath));
             config.Merge(JObject.Parse(sections), new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
             TaConfigurationFile.Instance._jsonObject = config;
-            TaConfigurationFile.Instance.Notify();
             BaseTouchpointAnalyticsClientPropertiesIni.Deployers = "TPM";
             BaseTouchpointAnalyticsClientStateIni.TransmissionEnabled = true;
             if (!NetworkOfficeConsentConfigManager.Instance.AnalyticsConsent)
@@ -41,6 +42,7 @@ namespace TouchpointAnalyticsClient.Tests.OnRequest
                 Assert.True(ConsentConfigurationDownloader.Instance.DownloadConsentConfig());
                 ConsentConfigurationDownloader.Instance.Notify();
             }
+            TaConfigurationFile.Instance.Notify();
         }
 
         public static bool WaitFor(Func<bool> condition, int seconds = 60)
