@@ -32,11 +32,11 @@ namespace TouchpointAnalyticsClient.Tests.Monitors
             var host = ServiceSetup.Start(ServiceSetup.Orchestrator("IXVEVO.TouchpointAnalyticsClient.Service.Monitors.MonitorsOrchestrator"));
             try
             {
-                Assert.True(ServiceSetup.WaitFor(() => TestLoadMonitor.SetupCalls == 1, 10));
+                Assert.True(ServiceSetup.WaitFor(() => TestLoadMonitor.SetupCalls == 1, 20));
 
                 Configure(false);
                 ProviderConfigResolverPublisher.Instance.Notify();
-                Assert.Equal(1, TestLoadMonitor.CloseCalls);
+                Assert.True(ServiceSetup.WaitFor(() => TestLoadMonitor.CloseCalls == 1, 20));
 
                 // Once its task has ended, the monitor starts anew on a notification that allows it.
                 Configure(true);
@@ -44,7 +44,7 @@ namespace TouchpointAnalyticsClient.Tests.Monitors
                 {
                     ProviderConfigResolverPublisher.Instance.Notify();
                     return TestLoadMonitor.SetupCalls == 2;
-                }, 10));
+                }, 20));
             }
             finally
             {

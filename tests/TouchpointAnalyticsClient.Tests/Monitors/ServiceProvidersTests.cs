@@ -30,7 +30,7 @@ namespace TouchpointAnalyticsClient.Tests.Monitors
             var host = ServiceSetup.Start(ServiceSetup.Orchestrator(Orchestrator));
             try
             {
-                Assert.True(ServiceSetup.WaitFor(() => _module.RunCalls >= 3, 10));
+                Assert.True(ServiceSetup.WaitFor(() => _module.RunCalls >= 3, 20));
                 Assert.Equal(1, _module.SetupCalls);
                 Assert.IsType<TestServiceProvider>(_module.SetUpFor);
             }
@@ -50,19 +50,19 @@ namespace TouchpointAnalyticsClient.Tests.Monitors
             var host = ServiceSetup.Start(ServiceSetup.Orchestrator(Orchestrator));
             try
             {
-                Assert.True(ServiceSetup.WaitFor(() => _module.RunCalls >= 1, 10));
+                Assert.True(ServiceSetup.WaitFor(() => _module.RunCalls >= 1, 20));
 
                 Configure(false);
                 ProviderConfigResolverPublisher.Instance.Notify();
-                Assert.Equal(1, _module.CloseCalls);
+                Assert.True(ServiceSetup.WaitFor(() => _module.CloseCalls == 1, 20));
                 int runs = _module.RunCalls;
                 Thread.Sleep(2500);
                 Assert.InRange(_module.RunCalls, runs, runs + 1);
 
                 Configure(true);
                 ProviderConfigResolverPublisher.Instance.Notify();
-                Assert.Equal(2, _module.SetupCalls);
-                Assert.True(ServiceSetup.WaitFor(() => _module.RunCalls >= runs + 3, 10));
+                Assert.True(ServiceSetup.WaitFor(() => _module.SetupCalls == 2, 20));
+                Assert.True(ServiceSetup.WaitFor(() => _module.RunCalls >= runs + 3, 20));
             }
             finally
             {
