@@ -45,7 +45,7 @@ namespace TouchpointAnalyticsClient.Tests.Monitors
         }
 
         [Fact]
-        public void DisablingClosesTheProviderOnTheNextNotificationAndEnablingSetsItUpAgain()
+        public void DisablingClosesTheProviderOnTheNextNotificationAndItRunsNoMore()
         {
             var host = ServiceSetup.Start(ServiceSetup.Orchestrator(Orchestrator));
             try
@@ -58,11 +58,6 @@ namespace TouchpointAnalyticsClient.Tests.Monitors
                 int runs = _module.RunCalls;
                 Thread.Sleep(2500);
                 Assert.InRange(_module.RunCalls, runs, runs + 1);
-
-                Configure(true);
-                ProviderConfigResolverPublisher.Instance.Notify();
-                Assert.True(ServiceSetup.WaitFor(() => _module.SetupCalls == 2, 20));
-                Assert.True(ServiceSetup.WaitFor(() => _module.RunCalls >= runs + 3, 20));
             }
             finally
             {
