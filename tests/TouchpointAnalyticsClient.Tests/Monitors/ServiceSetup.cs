@@ -49,6 +49,8 @@ namespace TouchpointAnalyticsClient.Tests.Monitors
         /// <summary>The consent configuration downloaded before, taken as the service takes it at start.</summary>
         public static void Consent(bool analytics)
         {
+            // No deployer left by other tests: a TPM deployer lets only an enrolled device collect.
+            IXVEVO.TouchpointAnalyticsClient.Commons.Properties.BaseTouchpointAnalyticsClientPropertiesIni.Deployers = "";
             var downloader = ConsentConfigurationDownloader.Instance;
             Directory.CreateDirectory(Path.GetDirectoryName(downloader.LocalFilePath));
             File.WriteAllText(downloader.LocalFilePath, CryptoUtils.EncryptString(new JObject { ["analyticsConsent"] = analytics, ["deployerConsent"] = true }.ToString()));
