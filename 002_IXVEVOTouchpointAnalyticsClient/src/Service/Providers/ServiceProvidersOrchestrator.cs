@@ -388,8 +388,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
 
                                         providerTask.Value.Provider.ServiceModule.Setup(providerTask.Value.Provider);
                                         
-                                        providerTask.Value.ProviderTask.Start();
+                                        // STARTING is set before the task starts, so it cannot overwrite the
+                                        // RUNNING status the task sets.
                                         providerTask.Value.ProviderStatus = ProviderExecutionStatus.STARTING;
+                                        providerTask.Value.ProviderTask.Start();
 
                                         // Refresh may return a new wrapper, so it is stored again
                                         // under the same key. RunServiceModule looks it up by
