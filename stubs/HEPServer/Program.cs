@@ -2,8 +2,8 @@
 // connects to (pipe name: the installer product code without braces) and sends
 // "<pipe>:Suspend:" / "<pipe>:Resume:" to. Byte mode, one UTF-8 line per message.
 // Each received line is printed, appended to the log file if one is given, and answered
-// with "<pipe>:ACK:", which ends HEPHelper's wait for a reply. Nothing is sent on connect:
-// HEPHelper.Connect only reports success when no reply has been parsed.
+// with "<pipe>:ACK:", which ends HEPHelper's wait for a reply. The same answer is sent on
+// connect: HEPHelper.Connect reports success when the server answers it.
 // Usage: mono HEPServer.exe [pipeName] [logFile]
 using System;
 using System.IO;
@@ -34,6 +34,7 @@ namespace HEPServer
                     var writer = new StreamWriter(server, utf8) { NewLine = "\n", AutoFlush = true };
                     try
                     {
+                        writer.WriteLine($"{pipeName}:ACK:");
                         string line;
                         while ((line = reader.ReadLine()) != null)
                         {

@@ -7,6 +7,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Helper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using Newtonsoft.Json.Linq;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
+using TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPCommunication;
 using Xunit;
 
 namespace TouchpointAnalyticsClient.Tests.Core
@@ -73,6 +74,12 @@ namespace TouchpointAnalyticsClient.Tests.Core
             string received = WithHepServer(() => CoreRunner.Run(CoreRunner.Bin, "TouchpointAnalyticsClient.exe", "--prepare-update"), 0);
 
             Assert.Contains($"{HepPipe}:Suspend:", received);
+        }
+
+        [Fact]
+        public void HepConnectionFailsWithoutAServer()
+        {
+            Assert.False(new HEPHelper().Connect("no-hep-server-" + Guid.NewGuid().ToString("N")));
         }
 
         [Fact]

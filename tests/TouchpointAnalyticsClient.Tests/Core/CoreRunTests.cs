@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
@@ -29,6 +30,36 @@ namespace TouchpointAnalyticsClient.Tests.Core
             var fatal = new DirectoryInfo(CoreRunner.DataFolder).GetFiles("FATAL-*.err").Where(f => f.LastWriteTime >= before)
                 .Select(f => File.ReadAllText(f.FullName)).ToList();
             Assert.Contains(fatal, text => text.Contains("error-code :: 99") && text.Contains("Invalid or tampered assembly"));
+        }
+
+        [Fact]
+        public void StartedCoreSetsUpNoLoggingBeforeTheDllHashCheck()
+        {
+            // Every listed library of this build fails the check, so none of them may run before it: log4net's set-up
+            // would create the Core log.
+            if (File.Exists(CoreRunner.LogFile)) File.Delete(CoreRunner.LogFile);
+
+            Assert.Equal(99, CoreRunner.Run(CoreRunner.Bin, "TouchpointAnalyticsClient.exe", ""));
+
+            Assert.False(File.Exists(CoreRunner.LogFile));
+        }
+
+        [Fact]
+        public void ServicePipeConnectionIsTriedAgainAfterAFailedOne()
+        {
+            // The Core's connection to the service: its first attempt, on creation, finds no service listening.
+            var type = Type.GetType("TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.InterProcessCommunication, TouchpointAnalyticsClient", true);
+            object ipc = Activator.CreateInstance(type);
+            Assert.False((bool)type.GetProperty("NamePipeConnected").GetValue(ipc));
+
+            using (var service = new NamedPipeServerStream((string)type.GetProperty("NamedPipeID").GetValue(ipc), PipeDirection.InOut, 1,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+            {
+                var accepted = service.WaitForConnectionAsync();
+
+                Assert.True((bool)type.GetMethod("Connect").Invoke(ipc, null));
+                Assert.True(accepted.Wait(5000));
+            }
         }
 
         [Fact]

@@ -21,8 +21,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
         private static readonly ILog LOG = LogManager.GetLogger(typeof(CommandLineStandaloneTasks));
 
         /// <summary>
-        /// Our own process id is skipped so the caller survives. Kill on a process that has already
-        /// exited throws, and nothing here catches it.
+        /// Our own process id is skipped so the caller survives. A process that has already exited
+        /// or cannot be ended is logged and skipped.
         /// </summary>
         public static void KillOtherClientProcesses()
         {
@@ -34,7 +34,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             {
                 if (touchpointProcess.Id != ourId)
                 {
-                    touchpointProcess.Kill();
+                    try
+                    {
+                        touchpointProcess.Kill();
+                    }
+                    catch (Exception ex) when (ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception)
+                    {
+                        LOG.Info("Unable to end client process " + touchpointProcess.Id + " : " + ex.Message);
+                    }
                 }
             }
         }
@@ -144,15 +151,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             //shutdown logger
             TaLogManagement.ShutdownLog();
 
-            // All done - wait for configuration folder to be no longer in use and delete it
+            // All done - delete the configuration folder
             try
             {
-                // The logger is shut down first so its files in this folder are released. Only
-                // UnauthorizedAccessException is caught; other IO errors propagate.
+                // The logger is shut down first so its files in this folder are released. A
+                // folder already gone or a file still in use is logged, not thrown.
                 Directory.Delete(TouchpointAnalyticsClientConstants.CommonDataFolderPath, true);
             }
 
-            catch (UnauthorizedAccessException ex)
+            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
             {
                 LOG.Info("Exception in deleting file : " + ex.Message);
             }

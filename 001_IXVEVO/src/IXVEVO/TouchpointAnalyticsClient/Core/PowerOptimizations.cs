@@ -45,12 +45,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                 // taken as a resume from sleep.
                 String start = DateTime.UtcNow.AddMinutes(-2.0).ToString("o");
 
-                EventLogReader reader = new EventLogReader(
+                using EventLogReader reader = new EventLogReader(
                     new EventLogQuery("System", PathType.LogName, 
                     String.Format("Event/System[Provider[@Name='Microsoft-Windows-Power-Troubleshooter'] and TimeCreated[@SystemTime > " +
                     "'{0}'] and TimeCreated[@SystemTime < '{1}']]", start, end)
                     ));
-                EventRecord rec = reader.ReadEvent();
+                using EventRecord rec = reader.ReadEvent();
 
                 // TickCount wraps to negative after about 24.9 days of uptime. Masking with
                 // Int32.MaxValue keeps it non-negative, so -5 becomes 2147483643 and is not read

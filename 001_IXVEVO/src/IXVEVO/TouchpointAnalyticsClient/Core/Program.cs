@@ -302,7 +302,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             {
                 //We must specify true when using RegistryKey.SetValue if the value already exists,
                 //otherwise the value is unchanged.
-                Registry.LocalMachine.OpenSubKey(RegPath, true).SetValue(RegKey, RegValue, registryValueKind);
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RegPath, true))
+                {
+                    key.SetValue(RegKey, RegValue, registryValueKind);
+                }
                 bRetValue = true;
             }
             catch (Exception ex)
@@ -805,8 +808,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                     try
                     {
                         int ServiceTimeout = 120000;
-                        ServiceController TPMAgentController = new ServiceController("hpLHAgent");
-                        ServiceController TPMWatchdogController = new ServiceController("hpLHWatchdog");
+                        using ServiceController TPMAgentController = new ServiceController("hpLHAgent");
+                        using ServiceController TPMWatchdogController = new ServiceController("hpLHWatchdog");
 
                         //Restart  IXVEVO TPMUpdate Agent service aka hpLHAgent, this will get our HW info to TPM
                         var AgentRestartStart = Environment.TickCount;
@@ -870,8 +873,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
         private static bool IsTMMSIInstalled()
         {
             bool result = false;
-            // Picks the registry view that matches the OS bitness.
-            var regView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
+            // The 32-bit agent is registered in the 32-bit view (WOW6432Node on a 64-bit OS),
+            // where ForceDaasRecovery also reads its version.
+            var regView = RegistryView.Registry32;
             using (var rk = RegistryUtils.OpenRegistry(RegistryHive.LocalMachine, regView,
                     Path.Combine("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall", "{24CB35EB-F445-4061-8C3A-67D5631996C5}")))
             {

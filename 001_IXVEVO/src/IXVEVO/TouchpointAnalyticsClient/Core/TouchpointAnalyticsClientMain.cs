@@ -158,12 +158,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
         /// <param name="args">The arguments.</param>
         private static void Main(string[] args)
         {
-            CryptoUtils.InitEnigmaAlgorithm();
-            TaLogManagement.InitializeLog();
-            InitLocalConfig();
-            var productCode = new global::TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils.MSIProductCode().GetTaClientProductcodeOnExeStart(3);
-            LOG.Debug("IXVEVO Touchpoint Analytics Client Product-Code :: [" + productCode + "] args :: " + string.Join(" ", args));
-
             string dir = new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName;
             var argumentList = new List<string>(args ?? new string[] { });
 
@@ -189,7 +183,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                 dict = dict ?? new Dictionary<string, string>();
                 IEnumerable<KeyValuePair<string, string>> dlls = dict;
                 LOG.Debug($"Input file count :: [{dict.Count}]");
-                LOG.Debug($"Input Data :: [{Newtonsoft.Json.JsonConvert.SerializeObject(dict)}]");
+                LOG.Debug($"Input Data :: [{string.Join(", ", dict)}]");
                 foreach (KeyValuePair<string, string> dll in dlls ?? Enumerable.Empty<KeyValuePair<string, string>>())
                 {
                     var path = Path.Combine(dir, dll.Key);
@@ -256,6 +250,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                     }
                 }
             }
+
+            // Logging and config setup run the bundled libraries' code, so they come after the
+            // hash validation; until then only the FATAL file reports a failed check.
+            CryptoUtils.InitEnigmaAlgorithm();
+            TaLogManagement.InitializeLog();
+            InitLocalConfig();
+            var productCode = new global::TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils.MSIProductCode().GetTaClientProductcodeOnExeStart(3);
+            LOG.Debug("IXVEVO Touchpoint Analytics Client Product-Code :: [" + productCode + "] args :: " + string.Join(" ", args));
 
             // Certificate pinning and request validation are switched on before InitCloudConfig.
             // The cloud configuration download therefore already goes through inclusion

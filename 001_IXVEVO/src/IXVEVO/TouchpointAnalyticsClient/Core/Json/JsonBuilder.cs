@@ -58,8 +58,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Json
 	            .ReadFloat("general.maxHistoryFileSizeMB");
             if (maxHistoryFileSizeMBValue.HasValue)
             {
-	            // The cast to int overflows for values at or above 2048 MB.
-	            maxHistoryFileSize = (int) Math.Floor(maxHistoryFileSizeMBValue.Value * 1024 * 1024);
+	            // Values at or above 2048 MB do not fit an int and are capped at its largest value.
+	            maxHistoryFileSize = (int) Math.Min(Math.Floor(maxHistoryFileSizeMBValue.Value * 1024 * 1024), int.MaxValue);
             }
 
             // A missing, zero or negative setting leaves the runner's own default in place.

@@ -338,8 +338,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Providers
                 {
                     try
                     {
-                        // Types without a public parameterless constructor throw and are silently
-                        // dropped by the empty catch.
+                        // Types without a public parameterless constructor throw; the catch below
+                        // logs them and drops that type.
                         Provider provider = (Provider) Activator.CreateInstance(type);
 
                         StringBuilder strBuilder;
@@ -388,8 +388,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Providers
                             collector.Add(provider);
                         }
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        LOG.Error(string.Format("Failed loading provider {0} from file {1}: {2}", type.FullName, fileName, e));
                     }
                 }
             }

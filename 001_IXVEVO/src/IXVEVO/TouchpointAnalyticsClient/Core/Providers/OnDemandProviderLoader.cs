@@ -109,8 +109,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Providers
                                 continue;
                             }
 
-                            // Constructor failures fall into the empty catch and drop that type
-                            // without logging.
+                            // Constructor failures fall into the catch below, which logs them and
+                            // drops that type.
                             var provider = Activator.CreateInstance(type) as IXVEVO.TouchpointAnalyticsClient.Commons.Provider;
 
                             if (provider != null)
@@ -150,8 +150,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Providers
                                 }
                             }
                         }
-                        catch (Exception)
+                        catch (Exception e)
                         {
+                            LOG.Error(string.Format("Failed loading provider {0} from file {1}: {2}", type.FullName, fileName, e));
                         }
                     }
                 }

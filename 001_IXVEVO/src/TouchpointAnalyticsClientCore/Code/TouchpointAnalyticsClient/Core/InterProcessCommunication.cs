@@ -24,9 +24,8 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core
         public bool NamePipeConnected { get; private set; }
 
         /// <summary>
-        /// Static, so the guard is shared across all instances; it is only cleared in
-        /// OnDisconnected, so a failed Start blocks later Connect calls until a disconnect event
-        /// arrives.
+        /// Static, so the guard is shared across all instances; it stays set while connected,
+        /// and is cleared by a failed attempt or in OnDisconnected.
         /// </summary>
         protected static bool tryingToConnect = false;
         /// <summary>
@@ -87,6 +86,11 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core
                     NamedPipeClient.DisconnectedEvent -= OnDisconnected;
                     string logMessage = $"Exception during connecting client in Core with process.Error : {ex}";
                     LOG.Error(logMessage);
+                }
+                // A failed attempt lets the next Connect call try again.
+                if (!NamePipeConnected)
+                {
+                    tryingToConnect = false;
                 }
             }
             else

@@ -49,6 +49,8 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPC
             bool result = false;
             if (!_IsConnecting)
             {
+                // A reply from an earlier call must not count for this one.
+                _LastReceivedMessage = HEPMessagesEnum.Error;
                 // Launch connection process in task
                 Task.Run(new Action(() =>
                 {
@@ -57,6 +59,14 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPC
                     _IsConnecting = true;
                     try
                     {
+                        // A client of an earlier Connect is unhooked first, so its disconnect does
+                        // not end this wait, and then closed.
+                        if (_NamedPipeClient != null)
+                        {
+                            _NamedPipeClient.MessageReceived -= OnMessageReceived;
+                            _NamedPipeClient.DisconnectedEvent -= OnDisconnected;
+                            _NamedPipeClient.Stop();
+                        }
                         _NamedPipeClient = new NamedPipeClient(pGuid, true);
 
                         _NamedPipeClient.MessageReceived += OnMessageReceived;
@@ -66,19 +76,23 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPC
                     }
                     catch (Exception ex)
                     {
-                        _NamedPipeClient.MessageReceived -= OnMessageReceived;
-                        _NamedPipeClient.DisconnectedEvent -= OnDisconnected;
-                        // This exception is thrown inside Task.Run and is not observed here;
-                        // Connect carries on waiting for the timeout.
-                        throw new Exception("Exception during connecting process", ex);
+                        // The client is still null when its constructor threw on a first Connect.
+                        if (_NamedPipeClient != null)
+                        {
+                            _NamedPipeClient.MessageReceived -= OnMessageReceived;
+                            _NamedPipeClient.DisconnectedEvent -= OnDisconnected;
+                        }
+                        // Nothing observes this task, so the error is logged here; with no reply
+                        // parsed, Connect reports failure.
+                        LOG.Error("Exception during connecting process", ex);
                     }
                 }));
                 // Wait for services started
-                _AutoResetEvent.WaitOne(NAMED_PIPE_TIMEOUT);
+                bool signalled = _AutoResetEvent.WaitOne(NAMED_PIPE_TIMEOUT);
                 _IsConnecting = false;
-                // Error is the initial value, so true is returned when no other message was
-                // parsed, including on timeout.
-                if(_LastReceivedMessage == HEPMessagesEnum.Error)
+                // Error is the reset value, so true is returned only when the server answered
+                // with another message; a timeout, a disconnect or an Error reply gives false.
+                if(signalled && _LastReceivedMessage != HEPMessagesEnum.Error)
                 {
                     result = true;
                 }
@@ -122,11 +136,12 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPC
 
             if (_NamedPipeClient.IsConnected)
             {
+                _LastReceivedMessage = HEPMessagesEnum.Error;
                 _NamedPipeClient.SendMessage(pMessage);
 
                 //wait for reply
-                _AutoResetEvent.WaitOne(NAMED_PIPE_TIMEOUT); //wait for confirmation
-                result = true;
+                result = _AutoResetEvent.WaitOne(NAMED_PIPE_TIMEOUT) //wait for confirmation
+                    && _LastReceivedMessage != HEPMessagesEnum.Error;
             }
 
             return result;
@@ -155,8 +170,9 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPC
             string[] _SplittedMessage = pMessage.Split(':');
             if (_SplittedMessage.Length > 1 && !string.IsNullOrEmpty(_SplittedMessage[0]) && _SplittedMessage[0].ToLower() == _NamedPipeClient.PipeName.ToLower())
             {
-                // It is the last received message along with the associated command
-                Enum.TryParse(_SplittedMessage[1], true, out _LastReceivedMessage);
+                // It is the last received message along with the associated command; a command
+                // that is not known counts as Error.
+                _LastReceivedMessage = Enum.TryParse(_SplittedMessage[1], true, out HEPMessagesEnum command) ? command : HEPMessagesEnum.Error;
             }
             else
             {
