@@ -147,7 +147,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
 								throw new ArgumentNullException($"parameter 'dataClasses' cannot be NULL/Empty");
 
 							// locking on data class, to avoid concurrent writing in SQLite DB
-							lock (dataClass)
+							lock (string.Intern(dataClass))
 							{
 								LOG.Debug("[OnCollect] :: Lock - " + dataClass);
 								// The class must be configured, allowed and registered as a
@@ -164,7 +164,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
 									continue;
 								}
 
-								if (!_onChangeTriggerDataCollectionSet.TryGetValue(dataClass, out IOnChangeTriggerDataCollection onChangeTriggerDataCollection))
+								IOnChangeTriggerDataCollection onChangeTriggerDataCollection;
+								bool found;
+								lock (_opsMutex)
+									found = _onChangeTriggerDataCollectionSet.TryGetValue(dataClass, out onChangeTriggerDataCollection);
+								if (!found)
 								{
 									LOG.Debug("[OnCollect] :: FOr " + dataClass + " - Provider not inherited from IOnChangeTriggerDataCollection");
 									continue;
@@ -242,14 +246,21 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
 					//upload the collected payloads
 					foreach (DataUploadOnCollectionModel dataUploadItems in dataUploadOnCollectionModels ?? new List<DataUploadOnCollectionModel>())
 					{
-						// A channel type other than Kinesis or IoT is never uploaded.
-						if (dataUploadItems.ChannelType == DataUploadChannelType.Kinesis)
+						try
 						{
-							_dataUploadToKinesisDelegate.DynamicInvoke(sender, dataUploadItems.PartitionKeyEnum, dataUploadItems.DataClasses);
+							// A channel type other than Kinesis or IoT is never uploaded.
+							if (dataUploadItems.ChannelType == DataUploadChannelType.Kinesis)
+							{
+								_dataUploadToKinesisDelegate.DynamicInvoke(sender, dataUploadItems.PartitionKeyEnum, dataUploadItems.DataClasses);
+							}
+							if (dataUploadItems.ChannelType == DataUploadChannelType.IoT)
+							{
+								_dataUploadToIoTDelegate.DynamicInvoke(sender, string.Empty, null, dataUploadItems.DataClasses);
+							}
 						}
-						if (dataUploadItems.ChannelType == DataUploadChannelType.IoT)
+						catch (Exception ue)
 						{
-							_dataUploadToIoTDelegate.DynamicInvoke(sender, string.Empty, null, dataUploadItems.DataClasses);
+							LOG.Warn($"Exception in OnCollectNotification while uploading for '{dataUploadItems.ChannelType}'. Exception :: {ue.Message}");
 						}
 					}
 				}

@@ -228,18 +228,20 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
         }
 
         /// <summary>
-        /// The mutex name has the Global prefix, so it is shared across all sessions. Granting the
-        /// World SID full control lets processes under other accounts open it too.
+        /// The mutex name has the Global prefix, so it is shared across all sessions. Only the
+        /// LocalSystem account and administrators get control of it, so an unprivileged user cannot
+        /// hold it and keep the service from starting.
         /// </summary>
         private void GetInstances(out ILog LOG, out Mutex singleInstanceMutex)
         {
             LOG = LogManager.GetLogger("Program");
 
-            MutexAccessRule allowEveryoneRule = new MutexAccessRule(
-               new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+            MutexAccessRule allowSystemRule = new MutexAccessRule(
+               new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
                MutexRights.FullControl, AccessControlType.Allow);
             MutexSecurity securitySettings = new MutexSecurity();
-            securitySettings.AddAccessRule(allowEveryoneRule);
+            securitySettings.AddAccessRule(allowSystemRule);
+            securitySettings.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), MutexRights.FullControl, AccessControlType.Allow));
             singleInstanceMutex = new Mutex(false, @"Global\IXVEVO Touchpoint Analytics Client Service Multiple Instance Blocker");
             try { singleInstanceMutex.SetAccessControl(securitySettings); } catch (PlatformNotSupportedException) { }
         }

@@ -33,7 +33,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
         public static void Start(string[] args = null)
         {
             LOG.Info("Starting service");
-            ServiceController controller = new ServiceController(TouchpointAnalyticsClientService.TOUCHPOINT_ANALYTICS_SERVICE_NAME);
+            using ServiceController controller = new ServiceController(TouchpointAnalyticsClientService.TOUCHPOINT_ANALYTICS_SERVICE_NAME);
             if (args != null)
             {
                 controller.Start(args);
@@ -47,7 +47,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
         public static void Stop()
         {
             LOG.Info("Stopping service");
-            ServiceController controller = new ServiceController(TouchpointAnalyticsClientService.TOUCHPOINT_ANALYTICS_SERVICE_NAME);
+            using ServiceController controller = new ServiceController(TouchpointAnalyticsClientService.TOUCHPOINT_ANALYTICS_SERVICE_NAME);
             controller.Stop();
         }
 
@@ -59,7 +59,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
         {
             try
             {
-                ServiceController controller = new ServiceController(TouchpointAnalyticsClientService.TOUCHPOINT_ANALYTICS_SERVICE_NAME);
+                using ServiceController controller = new ServiceController(TouchpointAnalyticsClientService.TOUCHPOINT_ANALYTICS_SERVICE_NAME);
                 var status = controller.Status;
                 return true;
             }
@@ -78,7 +78,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
         {
             try
             {
-                ServiceController controller = new ServiceController(TouchpointAnalyticsClientService.TOUCHPOINT_ANALYTICS_SERVICE_NAME);
+                using ServiceController controller = new ServiceController(TouchpointAnalyticsClientService.TOUCHPOINT_ANALYTICS_SERVICE_NAME);
                 return (controller.Status == ServiceControllerStatus.Running);
             }
             catch (Exception)

@@ -282,8 +282,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
                     TimeMethod(InitInternalAppCommunicationServerTest, _cTokenSource);
                     TimeMethod(RegisterPowerOptimization, _cTokenSource);
 
-                    // Exceptions from loading or waiting on the orchestrators are swallowed so the
-                    // time zone is still logged.
+                    // Exceptions from loading or waiting on the orchestrators are logged and go no
+                    // further, so the time zone is still logged.
                     TimeMethod(() =>
                     {
                         try
@@ -293,8 +293,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
                             // The on-change senders the monitors attached while loading are registered as the configuration says.
                             OnChange.OnChangeExecuter.Instance.Notified(TaConfigurationFile.Instance);
                         }
-                        catch (Exception)
+                        catch (Exception e)
                         {
+                            LOG.Warn("Monitor orchestrators found an error during their startup: " + e);
                         }
                     }, _cTokenSource);
 
@@ -418,7 +419,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
 
         /// <summary>
         /// Local consent configuration is processed before the download so a cached copy is
-        /// available if the download fails; any exception here is silently ignored.
+        /// available if the download fails; any exception here is logged and startup goes on.
         /// </summary>
         private void InitCCConfig()
         {
@@ -434,8 +435,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
                 ccCon.RefreshMonitorFileTimer();
                 ccCon.Notify();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LOG.Warn("Consent configuration found an error during its startup: " + e.Message);
             }
         }
 
@@ -461,7 +463,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
             }
             catch (Exception e)
             {
-                String message = string.Format("External App Communication Server found an error during its startup. " + e.Message);
+                String message = string.Format("External App Communication Server found an error during its startup. {0}", e.Message);
                 LOG.Warn(message);
                 EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Information, WindowsEventCodes.WindowsEventCode_86, ClientServiceName, EventLogEntryType.Error);
             }
@@ -638,11 +640,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
                         try
                         {
                             // Cancelling first makes the startup sequence stop after its current
-                            // step; because the same token is passed to Wait, the wait itself
-                            // usually ends with OperationCanceledException, caught by the general
-                            // handler below.
+                            // step; the wait lets that step end, so no part starts after the steps
+                            // below have stopped it.
                             _cTokenSource?.Cancel();
-                            serviceInitTask?.Wait(_cTokenSource.Token);
+                            serviceInitTask?.Wait();
                         }
                         catch (AggregateException aeex)
                         {
@@ -804,9 +805,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
             switch (serviceCommand)
             {
                 case TaServiceCommand.PrintNextExection:
-                    // _scheduler is only set by InitScheduler, so this command throws if sent
-                    // before startup reached the scheduler step.
-                    WriteToOutput($"Next execution is scheduled to: {_scheduler.NextRunTime:yyyy-MM-dd HH:mm:ss}");
+                    // _scheduler is only set by InitScheduler, so before startup reached the scheduler
+                    // step no time is printed.
+                    WriteToOutput($"Next execution is scheduled to: {_scheduler?.NextRunTime:yyyy-MM-dd HH:mm:ss}");
                     break;
                 case TaServiceCommand.ExecuteNow:
                     WriteToOutput("Running client now");

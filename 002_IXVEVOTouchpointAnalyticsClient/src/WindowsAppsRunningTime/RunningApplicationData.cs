@@ -61,8 +61,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
     }
 
     /// <summary>
-    /// History of run times keyed by ImageName. The path constructor takes the file mutex, and only
-    /// Save releases it.
+    /// History of run times keyed by ImageName. The path constructor takes the file mutex, and
+    /// Save releases it; a constructor that throws releases it itself.
     /// </summary>
     internal class RunningApplicationData : IDisposable
     {
@@ -77,11 +77,21 @@ namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
             m_jsonFilePath = jsonFile;
             m_disposed = false;
             // Dispose is empty. Save must run on every path after this, or the mutex is never
-            // released.
+            // released; a file that cannot be opened releases it here and throws.
             TouchpointAnalyticsClientConstants.GetWindowsRunningAppsFileIOMutex();
             if (File.Exists(m_jsonFilePath))
             {
-                using (StreamReader sr = new StreamReader(m_jsonFilePath))
+                StreamReader reader;
+                try
+                {
+                    reader = new StreamReader(m_jsonFilePath);
+                }
+                catch
+                {
+                    TouchpointAnalyticsClientConstants.ReleaseWindowsRunningAppsFileIOMutex();
+                    throw;
+                }
+                using (StreamReader sr = reader)
                 {
                     try
                     {
@@ -126,23 +136,30 @@ namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
                     return;
                 }
                 m_disposed = true;
-                // StreamWriter truncates the file on open. If serializing or encrypting fails, the
-                // file is left empty.
-                using (StreamWriter sw = new StreamWriter(m_jsonFilePath))
+                try
                 {
-                    try
+                    // StreamWriter truncates the file on open. If serializing or encrypting fails, the
+                    // file is left empty.
+                    using (StreamWriter sw = new StreamWriter(m_jsonFilePath))
                     {
-                        String data = Newtonsoft.Json.JsonConvert.SerializeObject(ApplicationsRunningTime.Values);
-                        data = CryptoUtils.EncryptString(data);
-                        sw.Write(data);
-                    }
-                    catch (Exception ex)
-                    {
-                        LOG.Error("Error occured while saving win running time file.\nEx : " + ex);
+                        try
+                        {
+                            String data = Newtonsoft.Json.JsonConvert.SerializeObject(ApplicationsRunningTime.Values);
+                            data = CryptoUtils.EncryptString(data);
+                            sw.Write(data);
+                        }
+                        catch (Exception ex)
+                        {
+                            LOG.Error("Error occured while saving win running time file.\nEx : " + ex);
+                        }
                     }
                 }
-                // Released after the writer is closed, so the next holder sees the complete file.
-                TouchpointAnalyticsClientConstants.ReleaseWindowsRunningAppsFileIOMutex();
+                finally
+                {
+                    // Released after the writer is closed, so the next holder sees the complete file,
+                    // and also when the file cannot be opened.
+                    TouchpointAnalyticsClientConstants.ReleaseWindowsRunningAppsFileIOMutex();
+                }
             }
         }
 
@@ -199,15 +216,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
                     {
                         WindowsAppsRunningTimeDataClassWrapper x;
                         // Processes sharing an ImageName collapse into one entry that keeps the
-                        // longest run time. Instance grows only when a later process is not
-                        // shorter. Times 30, 50, 40 give TimeRunning 50 and Instance 2.
+                        // longest run time and counts every process. Times 30, 50, 40 give
+                        // TimeRunning 50 and Instance 3.
                         if (runningInstances.TryGetValue(runningInstance.Data.ImageName, out x))
                         {
-                            if (x.Data.TimeRunning > processRunTime)
+                            if (x.Data.TimeRunning < processRunTime)
                             {
-                                continue;
+                                x.Data.TimeRunning = processRunTime;
                             }
-                            x.Data.TimeRunning = processRunTime;
                             x.Data.Instance = x.Data.Instance + 1;
 
                         }

@@ -5,6 +5,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.EventMonitor.Enums;
 using IXVEVO.TouchpointAnalyticsClient.Commons.EventMonitor.Publisher;
 using IXVEVO.TouchpointAnalyticsClient.Commons.EventMonitor.Settings;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Helper.Resolver;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
 using Newtonsoft.Json.Linq;
 using TestPlugins;
 using Xunit;
@@ -50,6 +51,26 @@ namespace TouchpointAnalyticsClient.Tests.Monitors
                 Configure(false);
                 ProviderConfigResolverPublisher.Instance.Notify();
                 Assert.False(File.Exists(EventMonitorPublisher.SnapshotPath(_subscriber)));
+            }
+            finally
+            {
+                host.StopOrchestrator();
+            }
+        }
+
+        [Fact]
+        public void AfterAStopTheNextNotificationSubscribesTheSubscriberAgain()
+        {
+            var orchestrator = ServiceSetup.Orchestrator(Orchestrator);
+            var host = ServiceSetup.Start(orchestrator);
+            try
+            {
+                Assert.True(ServiceSetup.WaitFor(() => History().Count > 0, 10));
+                orchestrator.Stop();
+
+                TestNetworkSubscriber.Data = new JObject { ["adapter"] = "eth0", ["connected"] = false };
+                ((ISubscriber<ProviderConfigResolverPublisher>)orchestrator).Notified(ProviderConfigResolverPublisher.Instance);
+                Assert.True(ServiceSetup.WaitFor(() => History().Count == 2, 10));
             }
             finally
             {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using IXVEVO.TouchpointAnalyticsClient.API.History;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Helper.Resolver;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
 using IXVEVO.TouchpointAnalyticsClient.Commons.MonitorsV2;
 using IXVEVO.TouchpointAnalyticsClient.Commons.MonitorsV2.Enums;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
@@ -30,7 +31,7 @@ namespace TouchpointAnalyticsClient.Tests.Monitors
         public void Dispose() => ServiceSetup.Restore();
 
         // Samples every second, aggregates every 3 seconds, at least 2 samples.
-        private static void Configure(bool available) => ServiceSetup.Configure(@"{ monitorGroupV2: [ {
+        private static void Configure(bool available, string settings = "") => ServiceSetup.Configure(@"{ " + settings + @" monitorGroupV2: [ {
             name: 'TestV2Group', version: '1.0', type: 'Normal', aggregation: 'NotAligned', transfer: 'Synched', minSamples: 2,
             sampleTriggers: [ { type: 'time', settings: '00:00:01' } ], aggregationTriggers: [ { type: 'time', settings: '00:00:03' } ],
             monitors: [ '9.03' ], available: " + available.ToString().ToLower() + " } ] }");
@@ -77,6 +78,46 @@ namespace TouchpointAnalyticsClient.Tests.Monitors
             finally
             {
                 host.StopOrchestrator();
+            }
+        }
+
+        [Fact]
+        public void AMonitorOfADataClassDisabledOnDevicesNotEnrolledDoesNotSample()
+        {
+            // The monitor's class ID comes from the attribute on its data class type.
+            Configure(true, "providers: { generalConfiguration: { nonTechpulseDisabledDataClasses: [ '9.03' ] } },");
+            var host = ServiceSetup.Start(ServiceSetup.Orchestrator(Orchestrator));
+            try
+            {
+                int samples = TestTemperatureMonitor.SampleCalls;
+                Thread.Sleep(2500);
+                Assert.Equal(samples, TestTemperatureMonitor.SampleCalls);
+            }
+            finally
+            {
+                host.StopOrchestrator();
+            }
+        }
+
+        [Fact]
+        public void AfterAStopTheNextNotificationBeginsTheGroupAgain()
+        {
+            var orchestrator = ServiceSetup.Orchestrator(Orchestrator);
+            var host = ServiceSetup.Start(orchestrator);
+            try
+            {
+                int before = TestTemperatureMonitor.SampleCalls;
+                Assert.True(ServiceSetup.WaitFor(() => TestTemperatureMonitor.SampleCalls > before, 5));
+                orchestrator.Stop();
+
+                ((ISubscriber<ProviderConfigResolverPublisher>)orchestrator).Notified(ProviderConfigResolverPublisher.Instance);
+                int stopped = TestTemperatureMonitor.SampleCalls;
+                Assert.True(ServiceSetup.WaitFor(() => TestTemperatureMonitor.SampleCalls > stopped + 1, 5));
+            }
+            finally
+            {
+                host.StopOrchestrator();
+                FileSystemUtils.DirectoryDelete(new DirectoryInfo(Path.Combine(MonitorGroup.DataFolder, _monitor.Name)), true, true);
             }
         }
 

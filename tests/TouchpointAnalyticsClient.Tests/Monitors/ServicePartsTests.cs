@@ -1,12 +1,20 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using IXVEVO.TouchpointAnalyticsClient.Commons;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Helper.Resolver;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Security;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using IXVEVO.TouchpointAnalyticsClient.HPCaaSClientLib;
 using IXVEVO.TouchpointAnalyticsClient.HPExtAppFrameworkLibrary;
 using IXVEVO.TouchpointAnalyticsClient.Service;
+using Newtonsoft.Json.Linq;
 using TestPlugins;
 using TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.DriverCrash;
 using Xunit;
@@ -18,6 +26,127 @@ namespace TouchpointAnalyticsClient.Tests.Monitors
         private class Service : IXVEVO.TouchpointAnalyticsClient.Service.TouchpointAnalyticsClientService
         {
             public void Command(TaServiceCommand command) => OnCustomCommand((int)command);
+        }
+
+        private const string WindowsApps = "IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime.WindowsAppsRunningTimeOrchestrator";
+
+        /// <summary>One cycle of the Windows apps running time (of an hour), as the orchestrator's timer runs it.</summary>
+        private static void CollectWindowsApps()
+        {
+            try
+            {
+                typeof(IXVEVO.TouchpointAnalyticsClient.Service.Monitors.MonitorsOrchestrator).Assembly
+                    .GetType("IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime.WindowsAppsRunningTimeCollection", true)
+                    .GetMethod("StartCollection").Invoke(null, new object[] { 3600.0, "WindowsAppsRunningTime" });
+            }
+            catch (TargetInvocationException ex)
+            {
+                throw ex.InnerException;
+            }
+        }
+
+        private static JToken[] WindowsAppsHistory() =>
+            JArray.Parse(CryptoUtils.DecryptString(File.ReadAllText(MinuteJobsFixture.WinAppsHistory))).Select(app => app["7.50"]).ToArray();
+
+        /// <summary>The Windows apps running time every minute, (not) available; notified as the service does it.</summary>
+        private static void ConfigureWindowsApps(bool available)
+        {
+            ServiceSetup.Configure(@"{ monitorGroups: [ { Description: 'WindowsAppsRunningTime', GroupVersion: '1.0', SamplePeriod: 1, AggregationPeriod: 1,
+                SamplePointsMin: 1, TransferData: 1, TransferType: 'Synched', AggregationType: 'NotAligned', Monitors: [ 'WindowsAppsRunningTime' ],
+                available: " + available.ToString().ToLower() + " } ] }");
+            ProviderConfigResolverPublisher.Instance.Notify();
+        }
+
+        [Fact]
+        public void WindowsAppsCountEveryProcessOfAnImage()
+        {
+            string image = Path.Combine(Path.GetTempPath(), "tasl" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            File.Copy("/bin/sleep", image);
+            var older = Process.Start(image, "60");
+            Thread.Sleep(2000);
+            var newer = Process.Start(image, "60");
+            try
+            {
+                File.Delete(MinuteJobsFixture.WinAppsHistory);
+                CollectWindowsApps();
+                JToken app = WindowsAppsHistory().Single(a => (string)a["4"] == Path.GetFileName(image));
+                Assert.Equal(2, (int)app["I"]);
+            }
+            finally
+            {
+                older.Kill();
+                newer.Kill();
+                File.Delete(image);
+            }
+        }
+
+        [Fact]
+        public void AWindowsAppsCycleThatCannotOpenItsHistoryLetsTheNextCycleRun()
+        {
+            Directory.CreateDirectory(TouchpointAnalyticsClientConstants.HistoryFolder);
+            File.WriteAllText(MinuteJobsFixture.WinAppsHistory, "");
+            // Another holder of the file: first it can't be read, then it can't be written.
+            foreach (FileShare share in new[] { FileShare.None, FileShare.Read })
+            {
+                using (new FileStream(MinuteJobsFixture.WinAppsHistory, FileMode.Open, FileAccess.Read, share))
+                {
+                    Assert.ThrowsAny<IOException>(() => CollectWindowsApps());
+                }
+                Assert.True(Task.Run(() => CollectWindowsApps()).Wait(TimeSpan.FromSeconds(30)), $"the cycle after one with the history shared as {share} ended");
+            }
+            Assert.NotEmpty(WindowsAppsHistory());
+        }
+
+        [Fact]
+        public void WindowsAppsNotifiedTwiceBeforeTheirFirstMinuteCollectOncePerTick()
+        {
+            ServiceSetup.Consent(true);
+            ConfigureWindowsApps(true);
+            File.Delete(MinuteJobsFixture.WinAppsHistory);
+            var orchestrator = ServiceSetup.Orchestrator(WindowsApps);
+            try
+            {
+                // Both notifications come while the registration waits for the next whole minute.
+                while (DateTime.Now.Second > 50) Thread.Sleep(500);
+                ((ISubscriber<ProviderConfigResolverPublisher>)orchestrator).Notified(ProviderConfigResolverPublisher.Instance);
+                ((ISubscriber<ProviderConfigResolverPublisher>)orchestrator).Notified(ProviderConfigResolverPublisher.Instance);
+
+                // The first tick comes a minute after that minute; the next one a minute later.
+                Assert.True(ServiceSetup.WaitFor(() => File.Exists(MinuteJobsFixture.WinAppsHistory) && new FileInfo(MinuteJobsFixture.WinAppsHistory).Length > 0, 130));
+                Thread.Sleep(5000);
+                Assert.All(WindowsAppsHistory(), app => Assert.Equal(1, (int)app["7"]));
+            }
+            finally
+            {
+                orchestrator.Stop();
+                ServiceSetup.Restore();
+            }
+        }
+
+        [Fact]
+        public void WindowsAppsDisallowedBeforeTheirFirstMinuteAreNotScheduled()
+        {
+            ServiceSetup.Consent(true);
+            ConfigureWindowsApps(true);
+            var orchestrator = ServiceSetup.Orchestrator(WindowsApps);
+            try
+            {
+                while (DateTime.Now.Second > 50) Thread.Sleep(500);
+                DateTime now = DateTime.Now;
+                ((ISubscriber<ProviderConfigResolverPublisher>)orchestrator).Notified(ProviderConfigResolverPublisher.Instance);
+                ConfigureWindowsApps(false);
+                ((ISubscriber<ProviderConfigResolverPublisher>)orchestrator).Notified(ProviderConfigResolverPublisher.Instance);
+
+                // The registration waits for the next whole minute.
+                Thread.Sleep(now.AddTicks(-(now.Ticks % TimeSpan.TicksPerMinute)).AddMinutes(1).AddSeconds(3) - DateTime.Now);
+                var timer = (System.Timers.Timer)orchestrator.GetType().GetField("_dataCollectionTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(orchestrator);
+                Assert.False(timer.Enabled);
+            }
+            finally
+            {
+                orchestrator.Stop();
+                ServiceSetup.Restore();
+            }
         }
 
         // Mono names the native thread after the managed one (cut to 15 characters).

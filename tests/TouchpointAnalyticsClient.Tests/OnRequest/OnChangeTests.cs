@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
@@ -51,6 +52,37 @@ namespace TouchpointAnalyticsClient.Tests.OnRequest
             Assert.True(WaitFor(() => channel == "IoT"
                 ? IoTMessages("onchange").Any(m => m.ToString().Contains(marker))
                 : KinesisRecords().Any(r => r.Contains(marker) && r.Contains("\"98.1\""))));
+        }
+
+        [Fact]
+        public void DataWhosePayloadCouldNotBeMadeIsUploadedOnTheNextPass()
+        {
+            string marker = Guid.NewGuid().ToString();
+            const string config = "{'onChange': {'channelType': 'Kinesis', 'dataClasses': [{'dataClassKey': '98.1'}]}}";
+            Configure(config);
+            var publisher = AttachedPublisher("OnChangeRetried", new { marker });
+            OnChangeExecuter.Instance.RegisterEvents();
+            // A file where the payload folder belongs, so the first pass cannot write the payload.
+            string payloadDir = Path.Combine(OnChangeExecuter.Instance.ExecuterDataDir.FullName, "payload", "kinesis");
+            Directory.CreateDirectory(Path.GetDirectoryName(payloadDir));
+            if (Directory.Exists(payloadDir)) Directory.Move(payloadDir, payloadDir + ".aside");
+            File.WriteAllText(payloadDir, "");
+            try
+            {
+                publisher.Publish();
+                string jsonDir = Path.Combine(OnChangeExecuter.Instance.ExecuterDataDir.FullName, "JsonFile");
+                Assert.True(WaitFor(() => Directory.Exists(jsonDir) && Directory.GetFiles(jsonDir).Any(f => File.ReadAllText(f).Contains(marker))));
+                OnChangeExecuter.Instance.CanCollect(); // returns once the pass has ended
+            }
+            finally
+            {
+                File.Delete(payloadDir);
+                if (Directory.Exists(payloadDir + ".aside")) Directory.Move(payloadDir + ".aside", payloadDir);
+            }
+
+            Configure(config); // a new configuration starts the next pass
+
+            Assert.True(WaitFor(() => KinesisRecords().Any(r => r.Contains(marker)), 30));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using IXVEVO.TouchpointAnalyticsClient.Commons;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Helper.Resolver;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using IXVEVO.TouchpointAnalyticsClient.Service.RealTime;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -46,6 +47,21 @@ namespace TouchpointAnalyticsClient.Tests.OnRequest
             Assert.False(manager.UploadPayload(DataUploadChannelType.IoT, new JObject { ["realTime"] = marker }.ToString()));
 
             Assert.False(Sent(DataUploadChannelType.Kinesis, marker) || Sent(DataUploadChannelType.IoT, marker));
+        }
+
+        [Fact]
+        public void UploadIsFalseWhenTheChannelDoesNotTakeThePayload()
+        {
+            var manager = Manager(true);
+            BaseTouchpointAnalyticsClientStateIni.TransmissionEnabled = false; // the Kinesis uploader sends nothing
+            try
+            {
+                Assert.False(manager.UploadPayload(DataUploadChannelType.Kinesis, new JObject { ["realTime"] = Guid.NewGuid().ToString() }.ToString()));
+            }
+            finally
+            {
+                BaseTouchpointAnalyticsClientStateIni.TransmissionEnabled = true;
+            }
         }
     }
 }

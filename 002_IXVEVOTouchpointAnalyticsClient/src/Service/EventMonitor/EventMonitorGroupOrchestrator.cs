@@ -99,12 +99,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor
         }
 
         /// <summary>
-        /// Detaches every publisher's event hook and cancels every subscription, but leaves
-        /// ProviderStarted flags unchanged, so a later Notified call will not re-add subscriptions
-        /// that are still marked as started.
+        /// Detaches every publisher's event hook and cancels every subscription, and clears the
+        /// ProviderStarted flags, so a later Notified call adds the subscriptions again. It holds
+        /// the lock of Notified, so the two do not interleave.
         /// </summary>
         public bool Stop()
         {
+            lock (_opsMutex)
             try
             {
                 // With no tasks there is nothing to detach, and this counts as a successful stop.
@@ -125,6 +126,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor
                             foreach (var modelTask in eventMonitorsTask.MonitorDCTasks)
                             {
                                 deviceChangeEvent.CancelSubscription(modelTask.Value.EventSubscriber);
+                                modelTask.Value.ProviderStarted = false;
                             }
                         }
                     }

@@ -21,10 +21,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         private static readonly ILog LOG = LogManager.GetLogger(typeof(MonitorKeeper));
 
         /// <summary>
-        /// Lazy creation without locking; two threads reaching the getter first at the same time
-        /// can each build an instance and run LoadMonitors twice.
+        /// Created once, under <see cref="_instanceLock"/>, by the first caller of the getter.
         /// </summary>
         private static MonitorKeeper _instance;
+        private static readonly object _instanceLock = new object();
 
         private readonly List<Monitor> _monitors;
 
@@ -43,11 +43,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         {
             get
             {
-                if (_instance == null)
+                lock (_instanceLock)
                 {
-                    _instance = new MonitorKeeper();
+                    if (_instance == null)
+                    {
+                        _instance = new MonitorKeeper();
+                    }
+                    return _instance;
                 }
-                return _instance;
             }
         }
 
@@ -122,10 +125,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             catch (Exception e)
             {
                 LOG.Error("Unable to serialize monitor [" + monitor + "] content. Reason: " + e.Message);
+                return false;
             }
 
-            // Empty content after a serialization failure still returns true, so callers cannot
-            // tell a failed serialize from nothing to save.
             if (string.IsNullOrEmpty(content))
             {
                 LOG.Debug("Monitor [" + monitor + "] produced an empty content. Nothing to save.");

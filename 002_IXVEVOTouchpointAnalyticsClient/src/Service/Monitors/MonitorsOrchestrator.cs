@@ -55,6 +55,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         /// </summary>
         private const int samplePointThreshold = 1;
         private const int retryMonitorFolderTimer = (60 * 60 * 1000); // 1 hr
+        private System.Timers.Timer retryFolderScanTimer;
 
         private readonly DeviceInformationHelper deviceInfoHelper;
 
@@ -627,9 +628,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             try
             {
                 var nextRunTime = DateTime.Now;
-                // isNotAligned is kept per monitor task, and once its group has used NotAligned,
-                // its later schedules fall back to "now plus N minutes" instead of clock-aligned
-                // boundaries.
+                // isNotAligned is kept per monitor task, and while its group uses NotAligned, its
+                // schedules fall back to "now plus N minutes" instead of clock-aligned boundaries.
                 int delayAddup = AddDelayInMillisec(minutes, isNotAligned.Value);
                 return nextRunTime.AddMilliseconds(delayAddup);
             }
@@ -675,12 +675,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         {
             int delaytime = 0;
 
+            // This is set for the calling monitor's task only, and cleared when its group switches
+            // to an aligned type. See UpdateTimeSpan.
+            isNotAligned.Value = aggregationType == AggregationType.NotAligned;
+
             switch (aggregationType)
             {
                 case AggregationType.NotAligned:
 
-                    // This is set for the calling monitor's task only. See UpdateTimeSpan.
-                    isNotAligned.Value = true;
                     delaytime = AddDelayInMillisec(1);
                     break;
 
@@ -768,7 +770,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         private void TransferRetryMonitorFolderFile()
         {
             //Create timer for one hour time interval to check retry folder and transfer it
-            System.Timers.Timer retryFolderScanTimer = new System.Timers.Timer(3600000) { AutoReset = true, Enabled = true }; // 1 hr
+            retryFolderScanTimer?.Dispose();
+            retryFolderScanTimer = new System.Timers.Timer(3600000) { AutoReset = true, Enabled = true }; // 1 hr
             retryFolderScanTimer.Elapsed += new ElapsedEventHandler(MonitorRetryFolderWatcher);
         }
 
@@ -903,6 +906,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                     // Unsubscribing here pairs with the subscription made in Load.
                     PowerOptimizationUtils.Instance.MonitorStateEventsHelper.MonitorStateChanged -= MonitorStateEventChanged;
                 }
+                // The retry timer pairs with Load, which creates it again.
+                retryFolderScanTimer?.Dispose();
                 return true;
             }
             catch (Exception ex)
@@ -1032,8 +1037,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                 PowerOptimizationUtils.Instance.MonitorStateEventsHelper.MonitorStateChanged += MonitorStateEventChanged;
             }
 
-            // The timer object is only referenced by its event handler. It fires every hour, and
-            // each tick runs the retry transfer on a background task.
+            // The timer fires every hour until Stop, and each tick runs the retry transfer on a
+            // background task.
             TransferRetryMonitorFolderFile();
 
             CreateMonitorHistoryFolder();

@@ -227,7 +227,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2
                         var monitorGpV2Pd = new MonitorGroupV2ProviderTask()
                         {
                             MonitorGroup = monitorGroup,
-                            DataCollector = new ProviderDataCollector(monitor.Name, new DataClassKey(monitor.DataClassKey))
+                            DataCollector = new ProviderDataCollector(monitor.Name, new DataClassKey(classId))
                         };
                         
                         // A class ID that appears in several configurations keeps only the last
@@ -273,8 +273,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2
         }
 
         /// <summary>
-        /// Stops started groups without clearing ProviderStarted, so a later notification will not
-        /// call Begin again for them.
+        /// Stops started groups and clears ProviderStarted, so a later notification calls Begin
+        /// again for them.
         /// </summary>
         public bool Stop()
         {
@@ -287,6 +287,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2
                     if (monitorGpV2Kvp.Value.ProviderStarted)
                     {
                         monitorGpV2Kvp.Value.MonitorGroup?.Stop();
+                        monitorGpV2Kvp.Value.ProviderStarted = false;
                     }
                 }
                 catch (Exception ex)

@@ -543,8 +543,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnChange
                                 continue;
                             }
 
-                            var messageData =
-                                JsonConvert.DeserializeObject<SenderMessageDataModel>(dataLineFromMonitorFile);
+                            SenderMessageDataModel messageData = null;
+                            try
+                            {
+                                messageData = JsonConvert.DeserializeObject<SenderMessageDataModel>(dataLineFromMonitorFile);
+                            }
+                            catch (JsonException) { }
                             if (messageData == null)
                             {
                                 LOG.Debug($"Unable to DeserializeObject for file '{dataFileInfo}'");
@@ -552,10 +556,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnChange
                                 continue;
                             }
 
-                            // When Data is null the comparison is false, so a null list gets past
-                            // this check and then throws on the foreach. The outer catch logs
-                            // that, and the path is not re-queued.
-                            if (messageData.Data?.Count <= 0)
+                            // A null list counts as empty.
+                            if ((messageData.Data?.Count ?? 0) <= 0)
                             {
                                 LOG.Debug($"No List of data found in file '{dataFileInfo}'");
                                 dataFileInfo?.DeleteFile();
@@ -605,18 +607,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnChange
                                 continue;
                             }
 
-                            //Delete original encrypted file...
-                            dataFileInfo.DeleteFile();
-
                             //---------------------
                             //Create payload.
                             //---------------------
                             var payloadJsonFiles = new[] { jsonFileInfo };
                             if (!this.CreatePayload(payloadJsonFiles.ToList(), channelType, LOG, out var payloadBinFiles, out var intermediateFilesToBeDeleted))
                             {
+                                // Retried from the source file, which is kept until the payload is made.
                                 retryFilesQueue.Enqueue(itemDataFilePath);
                                 continue;
                             }
+
+                            //Delete original encrypted file...
+                            dataFileInfo.DeleteFile();
 
                             // Falls back to the physical partition key when the data class has no
                             // entry in the config.

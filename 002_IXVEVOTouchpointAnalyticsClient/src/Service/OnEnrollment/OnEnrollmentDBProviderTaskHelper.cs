@@ -88,9 +88,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnEnrollment
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // ignored
+                LOG.Error($"Error in CreateTasks method: {ex.Message}");
             }
         }
     }

@@ -291,10 +291,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnEnrollment
                 {
                     var config = _config.Value;
 
-                    // The folder name uses the 12-hour "hh" specifier with no AM/PM marker, so for
-                    // example 02:00 and 14:00 on one day both map to folder 2024010102-style names
-                    // that are the same.
-                    DirectoryInfo opsDir = new DirectoryInfo(Path.Combine(TouchpointAnalyticsClientConstants.OnEnrollmentDirInfo.FullName, "data", $@"{DateTime.Now:yyyyMMddhh}"));
+                    // The folder name uses the 24-hour "HH" specifier, so for example 02:00 and
+                    // 14:00 on one day map to the folders 2024010102 and 2024010114.
+                    DirectoryInfo opsDir = new DirectoryInfo(Path.Combine(TouchpointAnalyticsClientConstants.OnEnrollmentDirInfo.FullName, "data", $@"{DateTime.Now:yyyyMMddHH}"));
                     List<CustomTask<OnEnrollmentCachingModel>> nCriticalTasks = new List<CustomTask<OnEnrollmentCachingModel>>();
                     List<CustomTask<OnEnrollmentCachingModel>> criticalTasks = new List<CustomTask<OnEnrollmentCachingModel>>();
 

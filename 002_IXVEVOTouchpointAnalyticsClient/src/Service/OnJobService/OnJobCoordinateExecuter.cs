@@ -905,10 +905,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                     return false;
                 }
 
-                // This sets ChannelType on the shared cached config object, not on a separate
-                // object. After this call, readers of _config.Value also see IoT.
-                var localConfigObj = _config.Value;
-                localConfigObj.ChannelType = DataUploadChannelType.IoT;
+                // Responses always go over IoT. A separate config object carries that channel, so
+                // the shared cached config keeps the configured one.
+                var localConfigObj = new OnJobServiceConfig { ChannelType = DataUploadChannelType.IoT };
 
                 Service.OnRequest.AbsDataUploadSQS.GetInstance(this, localConfigObj).Enqueue(uploadFile);
 
@@ -1014,7 +1013,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
 
                     LOG.Debug(string.Format("Archived data model '{0}' saved successfully: {1}", archiveDataModel, writeLineStatus));
 
-                    return true;
+                    return writeLineStatus;
                 }
                 catch (Exception exObj)
                 {
@@ -1075,11 +1074,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                             LOG.Debug($"Attempting to execute job '{jobTypeKey}' with ID {item.Value.JobId}");
 
                             // Jobs of one type run one after another, while jobs of different
-                            // types can run in parallel under Parallel.ForEach. The lock is on the
-                            // string instance taken from the deserialized payload, so two payloads
-                            // serialize against each other only when they resolve to the same
-                            // instance.
-                            lock (jobTypeKey) //This allows to have sequential execution of jobs of same type
+                            // types can run in parallel under Parallel.ForEach. The job type is
+                            // interned, so every payload of a type locks the same instance.
+                            lock (string.Intern(jobTypeKey)) //This allows to have sequential execution of jobs of same type
                             {
                                 LOG.Debug($"Starting execution of job '{jobTypeKey}' (ID: {item.Value.JobId})");
 
@@ -1246,8 +1243,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
         /// <summary>
         /// Converts collected data into IoT payload files and queues them. When a jobId is given,
         /// the payload is wrapped as an incident payload, marked FINISHED with result "Success",
-        /// and the table row is set to FINISHED. Without a jobId, only the generic data upload
-        /// wrapper is applied.
+        /// and the table row, when there is one, is set to FINISHED. Without a jobId, only the
+        /// generic data upload wrapper is applied.
         /// </summary>
         private void UploadDataToIoT(string sender, string jobId, JobServiceType jobServiceType, IEnumerable<JObject> dc)
         {
@@ -1279,8 +1276,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                 }
 
 
-                // A missing row is only logged here. The non-empty jobId branch below reads
-                // JobServiceKey and updates that same row.
+                // A missing row is only logged here. The non-empty jobId branch below then sends
+                // the data with an empty service key and has no row to update.
                 var jobresponsedatabase = JobServiceCachingBinManager.Instance?.GetIoTJobDesiredPayload(jobId);
 
                 if (jobresponsedatabase == null)
@@ -1330,7 +1327,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                             IoTPayloadType = IoTPayloadType.GenericAction,
                             JobId = jobId,
                             JobType = jobresponsedatabase?.JobType ?? string.Empty,
-                            ServiceKey = jobresponsedatabase.JobServiceKey ?? string.Empty,
+                            ServiceKey = jobresponsedatabase?.JobServiceKey ?? string.Empty,
                             ShouldCompress = jobServiceType.ShouldCompress,
                             State = IoTJobResponseStatus.FINISHED.ToString(),
                             Result = "Success"
@@ -1343,17 +1340,21 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                         var sqliteTable = typeof(IoTJobResponseTable).GetSqliteDataTableAttribute();
 
                         IoTJobResponseTable updateEvent = jobresponsedatabase;
-                        updateEvent.JobStatus = IoTJobResponseStatus.FINISHED;
+                        if (updateEvent != null)
+                        {
+                            updateEvent.JobStatus = IoTJobResponseStatus.FINISHED;
 
-                        var dataUpdateStatus = sqliteTable.UpdateEvents(updateEvent);
+                            var dataUpdateStatus = sqliteTable.UpdateEvents(updateEvent);
 
-                        LOG.Debug($"Data updated for '{jobresponsedatabase.JobId}' with status: {dataUpdateStatus}");
+                            LOG.Debug($"Data updated for '{jobresponsedatabase.JobId}' with status: {dataUpdateStatus}");
+                        }
 
                         #endregion
                     }
 
                     LOG.Debug(string.Format("sending '{0}' to upload SQS", item));
-                    Service.OnRequest.AbsDataUploadSQS.GetInstance(this, _config.Value).Enqueue(item);
+                    // The IoT payload goes to the IoT queue, whatever channel the service is configured with.
+                    Service.OnRequest.AbsDataUploadSQS.GetInstance(this, new OnJobServiceConfig { ChannelType = DataUploadChannelType.IoT }).Enqueue(item);
 
                 }
 

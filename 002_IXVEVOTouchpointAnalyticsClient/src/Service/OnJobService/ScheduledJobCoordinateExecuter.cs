@@ -242,11 +242,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                     LOG.Debug(string.Format("Attempting to execute job '{0}' with ID {1}", ServiceKey, desired.Id));
 
 
-                    // Locking on the key string serialises jobs of the same type only when the
-                    // strings are the same instance, such as interned literals; strings parsed
-                    // from separate payloads are normally distinct objects, so this may not
-                    // serialise them.
-                    lock (ServiceKey)
+                    // The key string is interned, so jobs of the same type lock the same object
+                    // and run one after another, even though each payload parses its own string.
+                    lock (string.Intern(ServiceKey))
                     {
                         LOG.Debug(string.Format("Starting execution of job '{0}' (ID: {1})", ServiceKey, desired.Id));
 

@@ -115,9 +115,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnRequest
                         _instanceSet[key] = instance;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    LogManager.GetLogger(typeof(AbsDataUploadSQS)).Warn($"Error in GetInstance for '{config?.ChannelType}'. Exception :: {ex.Message}");
                 }
                 return instance;
             }

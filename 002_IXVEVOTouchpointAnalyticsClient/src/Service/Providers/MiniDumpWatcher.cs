@@ -247,17 +247,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
             {
                 //Retrieving the registry values
                 Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine;
-                Microsoft.Win32.RegistryKey subKey;
-                subKey = key.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\CrashControl");
-
-                //Get the Values from Registry
-                if (subKey != null)
+                using (Microsoft.Win32.RegistryKey subKey = key.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\CrashControl"))
                 {
-                    // A missing MinidumpDir value leaves the path null and the method returns
-                    // false, so the copy is retried on the next tick.
-                    m_pathToWatch = (string)subKey.GetValue("MinidumpDir", null);
-                    if (m_pathToWatch != null)
-                        return true;
+                    //Get the Values from Registry
+                    if (subKey != null)
+                    {
+                        // A missing MinidumpDir value leaves the path null and the method returns
+                        // false, so the copy is retried on the next tick.
+                        m_pathToWatch = (string)subKey.GetValue("MinidumpDir", null);
+                        if (m_pathToWatch != null)
+                            return true;
+                    }
                 }
             }
             catch (Exception msgEx)

@@ -391,12 +391,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
                                         // STARTING is set before the task starts, so it cannot overwrite the
                                         // RUNNING status the task sets.
                                         providerTask.Value.ProviderStatus = ProviderExecutionStatus.STARTING;
-                                        providerTask.Value.ProviderTask.Start();
 
                                         // Refresh may return a new wrapper, so it is stored again
-                                        // under the same key. RunServiceModule looks it up by
-                                        // DataClassKey.
+                                        // under the same key before the task starts: RunServiceModule
+                                        // looks it up by DataClassKey and must find the new entry.
                                         _taskKeyValues[taskKeyValuePair.Key] = providerTask;
+                                        providerTask.Value.ProviderTask.Start();
                                     }
 
                                 }

@@ -50,7 +50,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.RealTime
 				// real-time upload stays off.
 				realTimeMgtConfig ??= new RealTimeMgtConfig();
 
-				LOG?.Info($"Realtime-mgt service configuration :: {realTimeMgtConfig}");
+				LOG?.Info($"Realtime-mgt service configuration :: {realTimeMgtConfig.LogString()}");
 				return realTimeMgtConfig;
 			}
 		}

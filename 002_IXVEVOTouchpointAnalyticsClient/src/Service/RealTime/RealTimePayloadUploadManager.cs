@@ -44,8 +44,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.RealTime
 		}
 
 		/// <summary>
-		/// Returns true once the channel uploader has been called, whatever that uploader returns;
-		/// false when disabled or on any exception.
+		/// Returns what the channel uploader returns; false when disabled or on any exception.
 		/// </summary>
 		public virtual bool UploadPayload(DataUploadChannelType dataUploadType, string dataTobeUpload)
 		{
@@ -75,10 +74,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.RealTime
 							throw new NotImplementedException($"{dataUploadType} is not implemeneted to upload payload");
 					}
 
-					uploadRealtimeManager.UploadPayload(dataTobeUpload);
-					return true;
+					return uploadRealtimeManager.UploadPayload(dataTobeUpload);
 				}
-				catch (Exception) { }		// just mute the exception
+				catch (Exception ex)
+				{
+					LOG.Warn($"Error in UploadPayload. Exception :: {ex.Message}");
+				}
 				return false;
 			}
 		}

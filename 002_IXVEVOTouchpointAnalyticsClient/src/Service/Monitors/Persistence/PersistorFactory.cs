@@ -80,9 +80,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
                         {
                             var packetKey = objMonitor.Name;
                             var packetValue = objMonitor.Value;
-                            // The first entry for a key stores the whole parent item, which may
-                            // also hold other monitor properties, while repeats store only this
-                            // property wrapped under the key.
+                            // Every entry stores only this property wrapped under the key, so
+                            // other monitor properties of the same item are not stored with it.
                             if (dicJsonData.ContainsKey(packetKey))
                             {
                                 var packetJsonData = dicJsonData[packetKey];
@@ -98,7 +97,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
                             else
                             {
                                 List<JObject> packetJsonData = new List<JObject>();
-                                packetJsonData.Add(JObject.FromObject(item));
+                                packetJsonData.Add(new JObject { { packetKey, packetValue } });
                                 dicJsonData.Add(packetKey, packetJsonData);
                             }
                         }
@@ -125,24 +124,27 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
                 {
                     LOG.InfoFormat("Migrating cached files...");
                     IEnumerable<FileInfo> files = di.EnumerateFiles("*.json") ?? Enumerable.Empty<FileInfo>();
+                    List<FileInfo> mergedFiles = new List<FileInfo>();
                     foreach (FileInfo fi in files)
                     {
                         try
                         {
+                            content = string.Empty;
                             // This reads and decrypts the file twice when it has content.
                             if (IOHandler.ReadEncryptedLines(fi.FullName) != null)
                             {
                                 content = IOHandler.ReadEncryptedLines(fi.FullName).FirstOrDefault();
                             }
 
-                            // content is not reset per file, so a file whose read returns null
-                            // reuses the previous file's content and is not deleted.
+                            // content is reset per file, so a file whose read returns null is
+                            // neither merged nor deleted.
                             if (!string.IsNullOrEmpty(content))
                             {
                                 dicExcessMonitorData = ConvertMonitorRetryDataToDic(content, dicExcessMonitorData);
-                                // The cached file is deleted only after its content was merged; a
-                                // file that throws stays on disk and is retried on a later run.
-                                fi.Delete();
+                                // The cached file is deleted only once the combined file holding its
+                                // content is written; a file that throws stays on disk and is retried
+                                // on a later run.
+                                mergedFiles.Add(fi);
                             }
                         }
                         catch (Exception ex)
@@ -164,10 +166,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
                             retryFi.Delete();
                         }
                         // Upload happens only when the combined file was written, and removal only
-                        // when the upload succeeded; the source files are already gone at this point,
+                        // when the upload succeeded; the source files are deleted once it is written,
                         // so their data lives only in the combined file, merged again on a later run.
                         if (IOHandler.PersistText(retryFi.DirectoryName + "\\", retryFi.Name, Convert.ToString(eventObj), false))
                         {
+                            mergedFiles.ForEach(merged => merged.Delete());
                             var uploader = new TouchpointAnalyticsClient.API.Cloud.CloudUploaderHandler();
                             uploader.Authenticate();
                             if (uploader.Process(new List<FileInfo>() { retryFi }, true))

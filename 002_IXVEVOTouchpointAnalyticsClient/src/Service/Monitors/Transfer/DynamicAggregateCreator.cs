@@ -28,6 +28,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
         private static readonly IEventLog _logManager = EventLogManager.GetEventLogWrapper(typeof(DynamicAggregateCreator));
 
         private readonly string[] _aggFilesToProcess;
+        private readonly List<string> _aggFilesProcessed = new List<string>();
 
         private MonitorGroup monitorGroup;
         public DynamicAggregateCreator()
@@ -84,6 +85,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                     // GetOldMonitorEvent then picks the newest of these files by last write time.
                     fileName = fileName + $"_{TimeUtils.UtcNowTimestamp()}.json";
                     IOHandler.PersistText(monitorHistoryFolder.FullName, fileName, payload, false);
+                    // The aggregate files are deleted only now that their events are in the payload.
+                    _aggFilesProcessed.ForEach(file => Delete(file));
 
                     // The path is built with a literal backslash, so it is only valid on Windows
                     // paths.
@@ -92,6 +95,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
             }
             else
             {
+                // The processed files gave no events, so nothing is lost with them.
+                _aggFilesProcessed.ForEach(file => Delete(file));
                 return response;
             }
             return response;
@@ -116,9 +121,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                         // Each event is an object with a single class ID property, and its value
                         // holds the event fields.
                         var oldevents = JObject.Parse(Convert.ToString(((JProperty)item).Value));
-                        // Convert.ToInt16 overflows above 32767. The exception is caught below, so
-                        // numbering silently restarts at 0.
-                        int max = Convert.ToInt16(oldevents.SelectTokens("I").Max());
+                        int max = Convert.ToInt32(oldevents.SelectTokens("I").Max());
                         if (max > returnValue)
                             returnValue = max;
                     }
@@ -141,7 +144,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
             try
             {
                 var fileInfos = directoryInfo.GetFiles()
-                                        .Where(item => item.Name.StartsWith(fileName))
+                                        .Where(item => item.Name.StartsWith(fileName + "_"))
                                         .OrderByDescending(item => item.LastWriteTime).ToList();
                 if (fileInfos != null && fileInfos.Count > 0)
                 {
@@ -185,6 +188,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
         /// </summary>
         private List<JObject> CreateAggregatedEvents(int aggType, int instanceValue = 0)
         {
+            int firstInstanceValue = instanceValue;
             string newClassID = string.Empty;
             ObjectCreator obj = null;
             JObject statementsJObject = null;
@@ -200,7 +204,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
 
                 List<JObject> result = new List<JObject>();
                 // Unreadable or missing files are skipped and left on disk. Only files that
-                // produced events are deleted, at the end of the loop.
+                // were read are deleted, once the payload is built.
                 dynamic monitor = MonitorKeeper.ReadMonitor(aggFileToProcess);
 
                 if (monitor == null)
@@ -259,13 +263,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                 }
 
                 // newClassID is the class ID of the last evaluation in this file. It stays empty
-                // when the file has no evaluations. The start index here is the count of events
-                // collected so far, not instanceValue.
-                result = UpdateWindowsProcessMonitorAggData(newClassID, result, aggregationEvent.Count);
+                // when the file has no evaluations. The start index here continues after the
+                // stored instance and the events collected so far.
+                result = UpdateWindowsProcessMonitorAggData(newClassID, result, firstInstanceValue + aggregationEvent.Count);
                 aggregationEvent.AddRange(result);
-                // The file is deleted as soon as its events are collected, before the history file
-                // is written. If the later steps fail, this data is lost.
-                Delete(aggFileToProcess);
+                // The file is deleted by GetSerializedObjects once the payload is built, so a
+                // failure in a later file or step keeps it for the next run.
+                _aggFilesProcessed.Add(aggFileToProcess);
             }
             return aggregationEvent;
         }

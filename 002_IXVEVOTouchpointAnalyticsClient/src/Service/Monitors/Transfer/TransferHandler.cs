@@ -15,6 +15,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
     public class TransferHandler
     {
         private static readonly ILog LOG = LogManager.GetLogger(typeof(TransferHandler));
+        private static readonly Random _random = new Random();
 
         private readonly int _monitorGroupTransferData;
         private readonly bool _addDelay;
@@ -143,9 +144,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
         private int GenerateDelay()
         {
             // Whole seconds from 1 to 9, since the upper bound of Next is exclusive. This gives
-            // 1000 to 9000 ms. A new Random per call can repeat values when called in quick
-            // succession.
-            return new Random().Next(1, 10) * 1000;
+            // 1000 to 9000 ms. One shared Random, so calls in quick succession still differ.
+            lock (_random)
+            {
+                return _random.Next(1, 10) * 1000;
+            }
         }
 
         private bool Send(string contentToSend, string monitorName)
