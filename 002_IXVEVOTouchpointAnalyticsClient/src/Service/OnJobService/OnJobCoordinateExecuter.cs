@@ -45,6 +45,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
 
         #region Variables
         private static LazyFunc<OnJobServiceConfig> _config = null;
+        // Job responses and job data always go over IoT, whatever channel _config names.
+        private static readonly OnJobServiceConfig _ioTChannelConfig = new OnJobServiceConfig { ChannelType = DataUploadChannelType.IoT };
         #endregion
 
         private OnRequestDataCollectionHandler _hander;
@@ -907,9 +909,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
 
                 // Responses always go over IoT. A separate config object carries that channel, so
                 // the shared cached config keeps the configured one.
-                var localConfigObj = new OnJobServiceConfig { ChannelType = DataUploadChannelType.IoT };
-
-                Service.OnRequest.AbsDataUploadSQS.GetInstance(this, localConfigObj).Enqueue(uploadFile);
+                Service.OnRequest.AbsDataUploadSQS.GetInstance(this, _ioTChannelConfig).Enqueue(uploadFile);
 
                 #region Set data model status to PENDING once uploaded to sqs
                 try
@@ -1354,7 +1354,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
 
                     LOG.Debug(string.Format("sending '{0}' to upload SQS", item));
                     // The IoT payload goes to the IoT queue, whatever channel the service is configured with.
-                    Service.OnRequest.AbsDataUploadSQS.GetInstance(this, new OnJobServiceConfig { ChannelType = DataUploadChannelType.IoT }).Enqueue(item);
+                    Service.OnRequest.AbsDataUploadSQS.GetInstance(this, _ioTChannelConfig).Enqueue(item);
 
                 }
 
