@@ -451,7 +451,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             WriteLog(message, (int)WindowsEventCodes.HpLogUnresolvedResource);
             EventLogUtils.WriteEntryInEvents(message,
                                              EventLogEntryType.Error,
-                                             (WindowsEventCodes)WindowsEventCodes.HpLogUnresolvedResource,
+                                             WindowsEventCodes.HpLogUnresolvedResource,
                                              nameof(WindowsEventCodes.HpLogUnresolvedResource),
                                              EventLogEntryType.Error);
             TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.UNRESOLVED_RESOURCE);
@@ -475,7 +475,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             WriteLog(message, (int)WindowsEventCodes.HpLogUnhandledException);
             EventLogUtils.WriteEntryInEvents(message,
                                              EventLogEntryType.Error,
-                                             (WindowsEventCodes)WindowsEventCodes.HpLogUnhandledException,
+                                             WindowsEventCodes.HpLogUnhandledException,
                                              nameof(WindowsEventCodes.HpLogUnhandledException),
                                              EventLogEntryType.Error);
             TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.UNHANDLED_EXCEPTION);
