@@ -559,7 +559,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                             // Each provider is keyed by its DataClassKey. ToDictionary throws on a
                             // duplicate key, and the outer catch then logs it as a JSON generation
                             // error.
-                            var Providers = coreProviders.ToDictionary(item => ((ProviderLogInfoUtils)item).DataClassKey, item => item);
+                            var Providers = coreProviders.ToDictionary(item => item.DataClassKey, item => item);
 
                             IEnumerable<string> ProviderList = null;
 
