@@ -441,7 +441,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Providers
             {
                 LOG.Debug($"Provider configuration found:\n{providerConfiguration}");
 
-                if (providerConfiguration.Configurations.TryGetValue("Country", out var countryConfigs))
+                if (providerConfiguration.Configurations.TryGetValue(ProviderConfiguration.CONFIGURATION_COUNTRY, out var countryConfigs))
                 {
                     // Check if the ProviderConfiguration has any rules that match the unit's country
                     if (!countryConfigs.Exists(rule => rule.Matches(countryCode)))
@@ -456,7 +456,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Providers
                     }
                 }
 
-                if (providerConfiguration.Configurations.TryGetValue("Platform", out var platformConfigs))
+                if (providerConfiguration.Configurations.TryGetValue(ProviderConfiguration.CONFIGURATION_PLATFORM, out var platformConfigs))
                 {
                     // Check if the ProviderConfiguration has any rules that match the unit's platform
                     if (!platformConfigs.Exists(rule => rule.Matches(platform)))
