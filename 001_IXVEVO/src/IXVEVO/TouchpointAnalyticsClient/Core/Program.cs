@@ -553,9 +553,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                         }
                         else
                         {
-                            var coreProviderLoadervar = new CoreProviderLoader(new string[0]);
+                            var coreProviderLoader = new CoreProviderLoader(new string[0]);
 
-                            var coreProviders = coreProviderLoadervar.LoadProviders() ?? new List<Provider>();
+                            var coreProviders = coreProviderLoader.LoadProviders() ?? new List<Provider>();
                             // Each provider is keyed by its DataClassKey. ToDictionary throws on a
                             // duplicate key, and the outer catch then logs it as a JSON generation
                             // error.
