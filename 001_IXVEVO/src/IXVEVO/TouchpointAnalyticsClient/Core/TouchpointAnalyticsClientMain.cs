@@ -584,8 +584,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             }
             catch (Exception ex)
             {
-                var msg = $"Unable to {nameof(InitLocalConfig)} :: {ex.Message}";
-                LOG.Warn(msg);
+                LOG.Warn($"Unable to {nameof(InitLocalConfig)} :: {ex.Message}");
             }
         }
 
@@ -639,8 +638,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             }
             catch (Exception ex)
             {
-                var msg = $"Unable to {nameof(InitCloudConfig)} :: {ex.Message}";
-                LOG.Warn(msg);
+                LOG.Warn($"Unable to {nameof(InitCloudConfig)} :: {ex.Message}");
             }
         }
         #endregion Callbacks
