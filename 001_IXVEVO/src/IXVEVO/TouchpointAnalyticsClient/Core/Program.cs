@@ -285,8 +285,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             }
             catch (Exception ex)
             {
-                var warning = "Exception happened while fetching registry key";
-                LOG.Warn(warning, ex);
+                LOG.Warn("Exception happened while fetching registry key", ex);
             }
             return RetValue;
         }
@@ -310,8 +309,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             }
             catch (Exception ex)
             {
-                var warning = "Exception happened while setting registry key";
-                LOG.Warn(warning, ex);
+                LOG.Warn("Exception happened while setting registry key", ex);
             }
             return bRetValue;
         }
@@ -934,9 +932,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             try
             {
                 //Get backlog size from TAConfigurationFile
-                var readFloat = TaConfigurationFile.Instance.ReadFloat("general.TAbacklogSizeMB");
                 // If the config value is missing, the 25 MB default is used.
-                var logBacklogSizeConfig = readFloat ?? DEFAULT_TALOG_BACKLOG_SIZE;
+                var logBacklogSizeConfig = TaConfigurationFile.Instance.ReadFloat("general.TAbacklogSizeMB") ?? DEFAULT_TALOG_BACKLOG_SIZE;
 
                 var directoryPath = new DirectoryInfo(TouchpointAnalyticsClientConstants.ApplicationLogPath);
 
@@ -947,8 +944,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             }
             catch (Exception ex)
             {
-                var warning = "Exception in ShrinkTALogs: " + ex.Message;
-                LOG.Warn(warning);
+                LOG.Warn("Exception in ShrinkTALogs: " + ex.Message);
             }
         }
 
