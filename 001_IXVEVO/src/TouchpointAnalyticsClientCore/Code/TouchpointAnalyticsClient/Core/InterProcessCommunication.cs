@@ -84,8 +84,7 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core
                     // On failure the disconnect handler is unhooked, so this client gets no
                     // further reconnect attempts from disconnect events.
                     NamedPipeClient.DisconnectedEvent -= OnDisconnected;
-                    string logMessage = $"Exception during connecting client in Core with process.Error : {ex}";
-                    LOG.Error(logMessage);
+                    LOG.Error($"Exception during connecting client in Core with process.Error : {ex}");
                 }
                 // A failed attempt lets the next Connect call try again.
                 if (!NamePipeConnected)
