@@ -75,8 +75,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             }
             catch (Exception e)
             {
-                String message = string.Format("Error in reading event log query, {0}", e);
-                LOG.Info(message);
+                LOG.Info(string.Format("Error in reading event log query, {0}", e));
             }
         }
 
