@@ -371,7 +371,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
         {
             // When throttling needs the run moved, the helper rewrites scheduleDateTime and the
             // run is rescheduled for that time instead of going ahead.
-            if ((_throttleDataHelper.Enable) && _throttleDataHelper.ScheduleNextTimeRequired(ref scheduleDateTime, 16, includeThrottleDelay))
+            if ((_throttleDataHelper.Enable) && _throttleDataHelper.ScheduleNextTimeRequired(ref scheduleDateTime, DEFAULT_FINAL_HOUR_OF_DAY, includeThrottleDelay))
             {
                 _schedulingTimer.Enabled = false;
                 UpdateNextRunTime(scheduleDateTime);
