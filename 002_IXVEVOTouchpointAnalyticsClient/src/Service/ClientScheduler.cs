@@ -139,9 +139,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
         {
             // Uses the date's midnight plus the offset, so the time of day passed in has no effect
             // on the result.
-            var dateToStart = new DateTime(date.Year, date.Month, date.Day) +
-                              TimeSpan.FromSeconds(FindRandomDelayForDate(date));
-            return dateToStart;
+            return new DateTime(date.Year, date.Month, date.Day) +
+                   TimeSpan.FromSeconds(FindRandomDelayForDate(date));
         }
 
         /// <summary>
