@@ -102,7 +102,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnChange
 
                     //subscribe to the parameter's ValueChanged event
                     //to implement that, first get the type and Event
-                    EventInfo evt = (sender as object).GetType().GetEvent("SendNotification");
+                    EventInfo evt = sender.GetType().GetEvent("SendNotification");
 
                     //next, get the type of the event's handler
                     //remember, every event has a delegate (A.K.A. callback)
