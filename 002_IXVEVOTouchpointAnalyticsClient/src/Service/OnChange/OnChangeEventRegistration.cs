@@ -168,9 +168,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnChange
 
                     // A sender that was never attached has no entry, so registering it does
                     // nothing until AttachNotificationSender runs first.
-                    var didReturn = _onChangeEventsSet.TryGetValue(sender.Name, out OnChangeEventHandlerModel ochm);
+                    var found = _onChangeEventsSet.TryGetValue(sender.Name, out OnChangeEventHandlerModel ochm);
 
-                    if (!didReturn)
+                    if (!found)
                     {
                         LOG.Debug("Skipping, Registration no valid OnChangeEventHandler found to register");
                         return;
@@ -231,9 +231,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnChange
 
                             // The value is read again by key rather than taken from kp. This uses
                             // the entry as it stands when the lookup runs.
-                            var didReturn = _onChangeEventsSet.TryGetValue(kp.Key, out OnChangeEventHandlerModel ochm);
+                            var found = _onChangeEventsSet.TryGetValue(kp.Key, out OnChangeEventHandlerModel ochm);
 
-                            if (!didReturn)
+                            if (!found)
                             {
                                 LOG.Debug("Skipping, Registration no valid OnChangeEventHandler found to register");
                                 return;
@@ -284,9 +284,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnChange
 
                     // The lookup goes by name, case-insensitively. A different sender object with
                     // a matching name will unsubscribe the stored Target.
-                    var didReturn = _onChangeEventsSet.TryGetValue(onChangeProvider.Name, out OnChangeEventHandlerModel ochm);
+                    var found = _onChangeEventsSet.TryGetValue(onChangeProvider.Name, out OnChangeEventHandlerModel ochm);
 
-                    if (!didReturn)
+                    if (!found)
                     {
                         LOG.Debug("Skip UnRegister of '" + onChangeProvider.Name + "' as no event handler data mapped");
                         return;
@@ -345,9 +345,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnChange
                                 return;
                             }
 
-                            var didReturn = _onChangeEventsSet.TryGetValue(kp.Key, out OnChangeEventHandlerModel ochm);
+                            var found = _onChangeEventsSet.TryGetValue(kp.Key, out OnChangeEventHandlerModel ochm);
 
-                            if (!didReturn)
+                            if (!found)
                             {
                                 LOG.Debug("Skip UnRegister of '" + kp.Key + "' as no event handler mapped");
                                 return;
