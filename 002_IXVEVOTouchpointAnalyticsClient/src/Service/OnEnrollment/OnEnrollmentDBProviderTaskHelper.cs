@@ -36,8 +36,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnEnrollment
             try
             {
                 // in case of no providers is qualified to run.
-                var t1 = config.DBProviders?.DataClassesInfo?.ToList();
-                var dataClassesInfo = t1 ?? new List<DataclassConfig>();
+                var dataClassesInfo = config.DBProviders?.DataClassesInfo?.ToList() ?? new List<DataclassConfig>();
 
                 // With no providers, the cache is not touched and the output folder is not
                 // created.

@@ -36,8 +36,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnEnrollment
             try
             {
                 // in case of no providers is qualified to run.
-                var t1 = config.ServiceProviders?.DataClassesInfo?.ToList();
-                var dataClassesInfo = t1 ?? new List<DataclassConfig>();
+                var dataClassesInfo = config.ServiceProviders?.DataClassesInfo?.ToList() ?? new List<DataclassConfig>();
 
                 if (dataClassesInfo?.Count <= 0) return;
 
