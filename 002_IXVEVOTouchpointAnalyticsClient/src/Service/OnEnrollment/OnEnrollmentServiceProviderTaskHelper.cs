@@ -49,14 +49,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnEnrollment
                 // get the provider's data
                 OnEnrollmentCachingModel InvokeProviderMethod(DataclassConfig item)
                 {
-                    var shouldUpload = ServiceProviderExecuter.Instance.ExecuteProviders(item, config.ChannelType, outputDataDir, LOG,
+                    var collected = ServiceProviderExecuter.Instance.ExecuteProviders(item, config.ChannelType, outputDataDir, LOG,
                         out var outputDataFile);
 
                     outputDataFile?.Refresh();
 
                     var result = new OnEnrollmentCachingModel
                     {
-                        Status = item.ShouldUpload ? (outputDataFile?.Exists ?? false) : shouldUpload,
+                        Status = item.ShouldUpload ? (outputDataFile?.Exists ?? false) : collected,
                         Critical = item.Critical
                     };
                     result.DataFile = result.Status ? outputDataFile : null;
