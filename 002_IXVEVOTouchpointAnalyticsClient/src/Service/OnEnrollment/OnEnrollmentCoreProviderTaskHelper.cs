@@ -112,11 +112,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnEnrollment
                             // The configuration is loaded again when the task runs, not at the
                             // moment CreateTasks was called. Table lookups below therefore use the
                             // configuration that is current at run time.
-                            OnEnrollmentConfig tempConfig = OnEnrollmentConfig.GetConfig();
-                            OnEnrollmentProviderLoaderParser onEnrollmentProviderLoaderParser = new(tempConfig, argumentDictionary);
+                            OnEnrollmentConfig currentConfig = OnEnrollmentConfig.GetConfig();
+                            OnEnrollmentProviderLoaderParser onEnrollmentProviderLoaderParser = new(currentConfig, argumentDictionary);
                             var providerLoader = new OnEnrollmentProviderLoader(onEnrollmentProviderLoaderParser, onEnrollmentProviderLoaderParser.GetRunnableDllNamesWithIdFiltering() ?? Enumerable.Empty<string>());
                             var providers = providerLoader.LoadProviders();
-                            var dictToLookLater = ConvertToDataClassConfigSet(tempConfig.CoreProviders.DataClassesInfo);
+                            var dictToLookLater = ConvertToDataClassConfigSet(currentConfig.CoreProviders.DataClassesInfo);
                             // These event bookkeeping fields are left out of the collection file
                             // JSON. The database JObject still contains them.
                             var propertiesToSkip = new string[] { "event_id", "event_store_dt", "event_update_dt" };
