@@ -426,13 +426,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnEnrollment
                     return;
                 }
 
-                var lstOfAnalyticsFiles = this.CreatePayload(collectedDataFiles, config.ChannelType, LOG, out List<FileInfo> lstOfIoTFilesOnly, out List<FileInfo> lstOfTempFiles);
+                var payloadCreated = this.CreatePayload(collectedDataFiles, config.ChannelType, LOG, out List<FileInfo> payloadFiles, out List<FileInfo> lstOfTempFiles);
 
-                if (!lstOfAnalyticsFiles)
+                if (!payloadCreated)
                 {
                     return;
                 }
-                foreach (FileInfo file in lstOfIoTFilesOnly)
+                foreach (FileInfo file in payloadFiles)
                 {
                     if (_config.Value.ChannelType == DataUploadChannelType.IoT)
                     {
