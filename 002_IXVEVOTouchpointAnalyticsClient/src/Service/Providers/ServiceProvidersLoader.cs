@@ -28,9 +28,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Providers
 
             try
             {
-                var assemblies = new List<Type>(Assembly.LoadFrom(fileName).GetExportedTypes());
+                var exportedTypes = new List<Type>(Assembly.LoadFrom(fileName).GetExportedTypes());
 
-                foreach (Type t in assemblies)
+                foreach (Type t in exportedTypes)
                 {
                     try
                     {
