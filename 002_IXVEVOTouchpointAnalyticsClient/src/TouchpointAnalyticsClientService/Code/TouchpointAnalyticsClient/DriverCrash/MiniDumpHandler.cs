@@ -57,8 +57,8 @@ namespace TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Driver
                     return true;
                 }
 
-                ProviderStateFile pf = new ProviderStateFile(new FileInfo(Path.Combine(TouchpointAnalyticsClientConstants.DriverCrashDataFolder, DUMP_FILE_LIST)));
-                string lastFileList = pf.ReadFile();
+                ProviderStateFile stateFile = new ProviderStateFile(new FileInfo(Path.Combine(TouchpointAnalyticsClientConstants.DriverCrashDataFolder, DUMP_FILE_LIST)));
+                string lastFileList = stateFile.ReadFile();
 
                 // A null state file gives an empty list. Names are split on NewLine and blank
                 // entries are dropped.
@@ -96,7 +96,7 @@ namespace TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Driver
                     // If WriteToFile throws, Commit is skipped and the exception goes to the catch
                     // below.
                     FileVersioning.Instance.BeginTransaction();
-                    pf.WriteToFile(fileList);
+                    stateFile.WriteToFile(fileList);
                     FileVersioning.Instance.Commit();
                 }
                 return true;
