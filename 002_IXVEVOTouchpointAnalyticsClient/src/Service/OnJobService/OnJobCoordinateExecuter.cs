@@ -105,14 +105,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                 // Only NEW jobs are taken here. Each is handed to DispatchJobNotification, which
                 // reports it CANCELED and deletes its shadow. IoTJobNotification then runs for
                 // whatever is still pending.
-                var difficonts = new Dictionary<string, IoTJobResponseTable>(JobServiceCachingBinManager.Instance.GetIoTJobResponseDataBasedOnStatus(IoTJobResponseStatus.NEW) ?? new Dictionary<string, IoTJobResponseTable>(), StringComparer.OrdinalIgnoreCase);
+                var newJobs = new Dictionary<string, IoTJobResponseTable>(JobServiceCachingBinManager.Instance.GetIoTJobResponseDataBasedOnStatus(IoTJobResponseStatus.NEW) ?? new Dictionary<string, IoTJobResponseTable>(), StringComparer.OrdinalIgnoreCase);
 
-                LOG.Debug($"Count of jobs to be processed with NEW Status - {difficonts?.Count()}");
+                LOG.Debug($"Count of jobs to be processed with NEW Status - {newJobs?.Count()}");
 
                 // Dispatch runs in parallel per job. Each failure is caught per item so one bad
                 // job does not stop the rest. Two jobs sharing a shadow name are serialized by the
                 // lock inside DispatchJobNotification.
-                Parallel.ForEach(difficonts, item =>
+                Parallel.ForEach(newJobs, item =>
                 {
                     try
                     {
