@@ -1406,18 +1406,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                     var data = archivedData.Data;
                     var dataJobjectList = new List<JObject>();
 
-                    foreach (var personalKey in data ?? Enumerable.Empty<KeyValuePair<string, IEnumerable<JObject>>>())
+                    foreach (var dataClassEntry in data ?? Enumerable.Empty<KeyValuePair<string, IEnumerable<JObject>>>())
                     {
                         try
                         {
-                            string possibleDataClassKey = personalKey.Key;
+                            string possibleDataClassKey = dataClassEntry.Key;
 
                             // A key that is not a data class key may be an alias. It is mapped
                             // through the retention config, and entries that still do not resolve
                             // are dropped.
-                            if (!(personalKey.Key.IsValidDataClassKey()))
+                            if (!(dataClassEntry.Key.IsValidDataClassKey()))
                             {
-                                DataTablesRetentionConfigManager.Instance.TryGetDataClassKey(personalKey.Key, ref possibleDataClassKey);
+                                DataTablesRetentionConfigManager.Instance.TryGetDataClassKey(dataClassEntry.Key, ref possibleDataClassKey);
 
                                 if ((!(possibleDataClassKey.IsValidDataClassKey())))
                                 {
@@ -1431,7 +1431,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                                 ContractResolver = new DatabasePorpsJsonPropertySerializedResolver()
                             };
 
-                            var jObjectDc = personalKey.Value.ConvertToJobjectsWithDataClassAsKey(possibleDataClassKey, jsonSerializer);
+                            var jObjectDc = dataClassEntry.Value.ConvertToJobjectsWithDataClassAsKey(possibleDataClassKey, jsonSerializer);
 
                             if ((jObjectDc?.Count() ?? 0) <= 0)
                             {
