@@ -590,17 +590,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                 if (serviceKeyPair.HasValue)
                 {
 
-                    var serviceKey = serviceKeyPair.HasValue ? serviceKeyPair.Value.Value : null;
+                    var jobServiceType = serviceKeyPair.HasValue ? serviceKeyPair.Value.Value : null;
 
                     LOG.Debug($"PluginCommand::Checking for allowed executers for caller - {callerName}.");
 
-                    if (serviceKey.AllowedPluginCommandExecuters == null || (serviceKey.AllowedPluginCommandExecuters.Count() == 0))
+                    if (jobServiceType.AllowedPluginCommandExecuters == null || (jobServiceType.AllowedPluginCommandExecuters.Count() == 0))
                     {
                         LOG.Error($"PluginCommand::No allowed executers found for caller - {callerName}");
                         return false;
                     }
 
-                    if (!serviceKey.AllowedPluginCommandExecuters.Contains(executerName))
+                    if (!jobServiceType.AllowedPluginCommandExecuters.Contains(executerName))
                     {
                         LOG.Error($"PluginCommand::{executerName} is not allowed to be invoked for {callerName}");
                         return false;
