@@ -1314,9 +1314,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                     {
                         (this as IOnRequestDataCollection).UpdateIoTFormatToGenericPayload(item, payload, LOG);
 
-                        var payloadTable = new PayloadPreparationForIoT();
+                        var payloadPrep = new PayloadPreparationForIoT();
                         var jsonPayload = FileSystemUtils.ReadLineWithPermission(item, true, true);
-                        var outerPayload = payloadTable.PrepareIncidentPayload(jsonPayload);
+                        var outerPayload = payloadPrep.PrepareIncidentPayload(jsonPayload);
                         var writeStatus = FileSystemUtils.WriteLine(item, outerPayload, false, true, false);
                         LOG.Debug($"Inner payload write status - {writeStatus}");
 
