@@ -376,10 +376,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
         {
             lock (_opsMutex)
             {
-                IPublisherV2<ProviderConfigResolverPublisher> _publisher = null;
+                IPublisherV2<ProviderConfigResolverPublisher> publisherV2 = null;
                 try
                 {
-                    _publisher = publisher as IPublisherV2<ProviderConfigResolverPublisher>;
+                    publisherV2 = publisher as IPublisherV2<ProviderConfigResolverPublisher>;
 
                     if (_config.IsValueCreated)
                     {
@@ -424,9 +424,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                 }
                 catch (Exception exobj)
                 {
-                    if (_publisher != null)
+                    if (publisherV2 != null)
                     {
-                        _publisher.OnError(this, exobj);
+                        publisherV2.OnError(this, exobj);
                     }
                 }
             }
