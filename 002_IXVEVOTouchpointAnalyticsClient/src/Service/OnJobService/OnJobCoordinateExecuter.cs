@@ -980,7 +980,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
 
                     // Keys are compared case-insensitively, so data class keys that differ only by
                     // case collapse to the last one written.
-                    Dictionary<string, IEnumerable<JObject>> archiveData = archiveData = new Dictionary<string, IEnumerable<JObject>>(StringComparer.OrdinalIgnoreCase);
+                    Dictionary<string, IEnumerable<JObject>> archiveData = new Dictionary<string, IEnumerable<JObject>>(StringComparer.OrdinalIgnoreCase);
 
                     foreach (var item in data)
                     {
