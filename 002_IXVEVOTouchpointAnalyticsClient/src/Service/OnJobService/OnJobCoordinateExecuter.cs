@@ -443,7 +443,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
         {
             try
             {
-                if ((!AnalyticsShouldHelper.ShouldCollect(this as IAnalyticsConsentHelper, LOG)))
+                if ((!AnalyticsShouldHelper.ShouldCollect(this, LOG)))
                 {
                     LOG.Info("Has no valid consent");
                     return false;
@@ -1099,7 +1099,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                                 // catch logs.
                                 if (!(EventOnJobServiceJob.Instance.ContainsExternalDLLSet(executername)))
                                 {
-                                    if (!AnalyticsShouldHelper.ShouldCollect(this as IAnalyticsConsentHelper, LOG))
+                                    if (!AnalyticsShouldHelper.ShouldCollect(this, LOG))
                                     {
                                         LOG.Debug("Sending no consent response to IoT");
                                         SendResponseToServer(item.Value.ShadowName, item.Value.JobId.ToString(), IoTJobResponseStatus.ERROR.ToString(), "Consent not found for execution.");
@@ -1212,7 +1212,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                     return; //Unable to write data
                 }
 
-                if (!(this as IOnRequestDataCollection).CreatePayload(new FileInfo[] { dcDestFile }.ToList(), _config.Value.ChannelType,
+                if (!this.CreatePayload(new FileInfo[] { dcDestFile }.ToList(), _config.Value.ChannelType,
                     LOG, out List<FileInfo> dataFilesCreated, out List<FileInfo> dataFilesToBeClean))
                 {
                     LOG.Debug("Unable to create payload fot '" + sender + "'");
@@ -1268,7 +1268,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                     return; //Unable to write data
                 }
 
-                if (!(this as IOnRequestDataCollection).CreatePayload(new FileInfo[] { dcDestFile }.ToList(), DataUploadChannelType.IoT,
+                if (!this.CreatePayload(new FileInfo[] { dcDestFile }.ToList(), DataUploadChannelType.IoT,
                     LOG, out List<FileInfo> dataFilesCreated, out List<FileInfo> dataFilesToBeClean))
                 {
                     LOG.Debug("Unable to create payload fot '" + sender + "'");
@@ -1308,11 +1308,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                     // GenericAction FINISHED payload.
                     if (string.IsNullOrEmpty(jobId))
                     {
-                        (this as IOnRequestDataCollection).UpdateIoTFormatToGenericPayload(item, payload, LOG);
+                        this.UpdateIoTFormatToGenericPayload(item, payload, LOG);
                     }
                     else
                     {
-                        (this as IOnRequestDataCollection).UpdateIoTFormatToGenericPayload(item, payload, LOG);
+                        this.UpdateIoTFormatToGenericPayload(item, payload, LOG);
 
                         var payloadPrep = new PayloadPreparationForIoT();
                         var jsonPayload = FileSystemUtils.ReadLineWithPermission(item, true, true);
@@ -1333,7 +1333,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                             Result = "Success"
                         };
 
-                        (this as IOnRequestDataCollection).UpdateIoTFormatToGenericPayload(item, pkPayloadForIoT, LOG);
+                        this.UpdateIoTFormatToGenericPayload(item, pkPayloadForIoT, LOG);
 
                         LOG.Debug("Update job status to FINISHED in IoTJobResponseTable");
                         #region Set job data model status to FINISHED after uploaded to sqs in case of pull data
