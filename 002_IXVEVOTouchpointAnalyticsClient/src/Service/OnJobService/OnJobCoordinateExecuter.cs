@@ -388,7 +388,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                     }
                     // Reading Value forces the config to load now, so a load failure is reported
                     // through OnError instead of surfacing later on a timer thread.
-                    var dummyProperty = _config.Value;
+                    _ = _config.Value;
 
                     if (!CanCollect())
                     {

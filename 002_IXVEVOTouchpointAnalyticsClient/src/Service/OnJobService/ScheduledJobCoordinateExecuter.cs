@@ -454,7 +454,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                     {
                         _config = _config.Refresh();
                     }
-                    var config = _config.Value;
+                    _ = _config.Value;
 
                     // Losing consent or tenant stops the retry timer; the next notification that
                     // passes restarts it.

@@ -37,7 +37,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.RealTime
 					if (_configLazy.IsValueCreated)
 						_configLazy = _configLazy.Refresh();
 
-					RealTimeMgtConfig config = _configLazy.Value;
+					_ = _configLazy.Value;
 				}
 				catch (Exception) { }
 			}
