@@ -1125,14 +1125,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
                             if (provider == null || string.IsNullOrWhiteSpace(provider.GetType().FullName))
                                 continue;
 
-                            var onChangeTriggerDataClassEnum = provider as IOnChangeTriggerDataCollection;
-                            if (onChangeTriggerDataClassEnum == null)
+                            var onChangeTriggerDataCollection = provider as IOnChangeTriggerDataCollection;
+                            if (onChangeTriggerDataCollection == null)
                                 continue;
 
                             // Entries are keyed by the provider's own DataClassKey,
                             // case-insensitively, so a later provider with the same key overwrites
                             // an earlier one.
-                            _onChangeTriggerDataCollectionSet[provider.DataClassKey] = onChangeTriggerDataClassEnum;
+                            _onChangeTriggerDataCollectionSet[provider.DataClassKey] = onChangeTriggerDataCollection;
                         }
                         catch (Exception e)
                         {
@@ -1188,11 +1188,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
                             if (string.IsNullOrWhiteSpace(provider.GetType().FullName))
                                 continue;
 
-                            var onChangeTriggerDataClassEnum = provider as IOnChangeTriggerDataCollection;
-                            if (onChangeTriggerDataClassEnum == null)
+                            var onChangeTriggerDataCollection = provider as IOnChangeTriggerDataCollection;
+                            if (onChangeTriggerDataCollection == null)
                                 continue;
 
-                            _onChangeTriggerDataCollectionSet[provider.DataClassKey] = onChangeTriggerDataClassEnum;
+                            _onChangeTriggerDataCollectionSet[provider.DataClassKey] = onChangeTriggerDataCollection;
                         }
                         catch (Exception e)
                         {
