@@ -720,7 +720,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
                         }
 
                         // skip if config is `false` or KEY is not found in config
-                        if (!_config.Value.ServiceDataClasses.TryGetValue(dataClassKey, out var provider) || provider == null)
+                        if (!_config.Value.ServiceDataClasses.TryGetValue(dataClassKey, out var triggerModel) || triggerModel == null)
                         {
                             LOG.Info(dataClassKey + " is not allowed to upload data");
                             // A key missing from the service config, or one not allowed, ends the
@@ -729,7 +729,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
                             return false;
                         }
 
-                        if (!(provider?.Allowed == true))
+                        if (!(triggerModel?.Allowed == true))
                         {
                             LOG.Info(dataClassKey + " doesn't have trigger model");
                             return false;
@@ -746,7 +746,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
                         if ((jObj?.Count() ?? 0) <= 0)
                             return false;
 
-                        UploadData(sender, provider.PartitionKey, jObj);
+                        UploadData(sender, triggerModel.PartitionKey, jObj);
                     }
                 }
                 return true;
