@@ -508,7 +508,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
             // string instances only share the lock when the strings are interned.
             lock (sender) // Locking on sender to avoid lock issue due to hp.data provider to which uploads only in its own context.
             {
-                OnChangeTriggerDataClassModel value = default;
+                OnChangeTriggerDataClassModel triggerModel = default;
                 try
                 {
                     LOG.Debug("[OnCollect] sender:: " + sender + ", data-class key :: " + string.Join(", ", dataClasses ?? new string[0]));
@@ -567,14 +567,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
                                 }
 
                                 // GET configured ONEDM's OnChangeTrigger dataclasses model
-                                if (!_dcToCollect.Value.TryGetValue(dataClassKey, ref value) || value == null)
+                                if (!_dcToCollect.Value.TryGetValue(dataClassKey, ref triggerModel) || triggerModel == null)
                                 {
                                     LOG.Debug($"[OnCollect] :: Did not find - {dataClassKey} in collection set");
                                     continue;
                                 }
                                 // Both a key missing from the configured model and an explicitly
                                 // disallowed one are skipped without collecting.
-                                if (!(value?.Allowed == true))
+                                if (!(triggerModel?.Allowed == true))
                                 {
                                     LOG.Debug($"[OnCollect] :: FOr {dataClassKey} - Data collection is not allowed");
                                     continue;
@@ -597,7 +597,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
                                 LOG.Debug($"[OnCollect] :: FOr {dataClassKey} - Calling collect data classes");
 
                                 // note:: `provider` cant be used as IProvider - this has to be used as Provider scanned by reflector to perform its operation in its instance context ..
-                                (provider as Provider).CollectNewDataClasses(new ProviderStateFile((provider as Provider).FindStateFileForProvider(), value.StoreInState), collector);
+                                (provider as Provider).CollectNewDataClasses(new ProviderStateFile((provider as Provider).FindStateFileForProvider(), triggerModel.StoreInState), collector);
                                 // A missing entry in the collector is treated as an empty result,
                                 // so the key is skipped instead of throwing.
                                 var data = collector[dataClassKey] ?? Array.Empty<DataClass>();
@@ -613,8 +613,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
                                 // SQLite save and execution details happen before the upload is
                                 // assembled, so local storage still gets the data even if packing
                                 // or queuing later fails.
-                                SaveToSQLite(provider, data, value);
-                                SaveExecutionDetailsToSQLite(provider, dataClassKey, value);
+                                SaveToSQLite(provider, data, triggerModel);
+                                SaveExecutionDetailsToSQLite(provider, dataClassKey, triggerModel);
 
 
                                 // STEP 4 :: collect them for uploading
@@ -628,15 +628,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
                                 if ((jObj?.Count() ?? 0) <= 0)
                                     continue;
 
-                                LOG.Debug($"[OnCollect] :: FOr {dataClassKey} - Partitionkey being used - {value.PartitionKey}");
+                                LOG.Debug($"[OnCollect] :: FOr {dataClassKey} - Partitionkey being used - {triggerModel.PartitionKey}");
                                 // Payloads are grouped by partition key, so two data classes
                                 // sharing a key go out in one upload file; for example keys A and
                                 // B on the same partition key with 3 and 2 objects give one upload
                                 // of 5.
-                                if (!uploadData.TryGetValue(value.PartitionKey, out var lstObj))
+                                if (!uploadData.TryGetValue(triggerModel.PartitionKey, out var lstObj))
                                     lstObj = new List<JObject>();
                                 lstObj.AddRange(jObj);
-                                uploadData[value.PartitionKey] = lstObj;
+                                uploadData[triggerModel.PartitionKey] = lstObj;
 
                                 // mark the data classes collected.
                                 _dcToCollect.Value.MarkedCollectd(provider as Provider);
