@@ -79,9 +79,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnRequest
                 try
                 {
                     var key = string.Format("{0}_{1}", requestTypeInstance.RequestType, config.ChannelType);
-                    if (_instanceSet.TryGetValue(key, out var temp))
+                    if (_instanceSet.TryGetValue(key, out var cachedInstance))
                     {
-                        instance = temp;
+                        instance = cachedInstance;
 
                     }
                     else
@@ -157,12 +157,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnRequest
 
                     _log?.Debug("Deserializing data from bin file - " + BinFilePath.FullName);
                     // A JSON "null" deserializes to null and is treated as an empty queue.
-                    var temp = JsonConvert.DeserializeObject<ConcurrentQueue<string>>(binData) ?? new ConcurrentQueue<string>();
-                    _log?.Debug($"Count after deserializing - {temp.Count}");
+                    var savedQueue = JsonConvert.DeserializeObject<ConcurrentQueue<string>>(binData) ?? new ConcurrentQueue<string>();
+                    _log?.Debug($"Count after deserializing - {savedQueue.Count}");
 
-                    while (!temp.IsEmpty)
+                    while (!savedQueue.IsEmpty)
                     {
-                        if (temp.TryDequeue(out var path))
+                        if (savedQueue.TryDequeue(out var path))
                         {
                             _fileQueue.Enqueue(path);
                             _log?.Debug($"Enqueue '{path}' in Queue");
@@ -388,14 +388,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnRequest
                             }
 
                             _log?.Debug($"Move file to uploaded folder to upload file {filepath}");
-                            var temp = fileInfo.FullName;
+                            var originalPath = fileInfo.FullName;
                             // If the move throws, the outer catch logs it and the file is not
                             // queued again; its cache entry is kept.
                             fileInfo.MoveTo(uploadDir + @"\" + fileInfo.Name);
 
                             // Removed by the original path, which is the key the partition key was
                             // stored under.
-                            RemoveFromCachingBinManagers(temp);
+                            RemoveFromCachingBinManagers(originalPath);
                         }
                         catch (Exception ex)
                         {
