@@ -961,10 +961,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
         /// <summary>
         /// Saves to local SQLITE for analytics use.
         /// </summary>
-        /// <param name="value"><see cref="IOnChangeTriggerDataCollection"/> provider object instance</param>
+        /// <param name="provider"><see cref="IOnChangeTriggerDataCollection"/> provider object instance</param>
         /// <param name="dc">Data classes</param>
         /// <param name="triggerModel"><see cref="OnChangeTriggerDataClassModel"/></param>
-        private void SaveToSQLite(IOnChangeTriggerDataCollection value, IEnumerable<DataClass> dc, OnChangeTriggerDataClassModel triggerModel)
+        private void SaveToSQLite(IOnChangeTriggerDataCollection provider, IEnumerable<DataClass> dc, OnChangeTriggerDataClassModel triggerModel)
         {
             try
             {
@@ -973,27 +973,27 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
                     return;
 
                 bool saveToSQLite = triggerModel?.SaveToSqlite ?? false;
-                LOG.Debug($"{value?.Name} allowed to save data in SQLite => {saveToSQLite}");
+                LOG.Debug($"{provider?.Name} allowed to save data in SQLite => {saveToSQLite}");
                 if (!saveToSQLite)
                     return;
 
                 var payload = OnRequestExtension.ConvertListToJObject(dc);
-                var success = SQLiteDataExtension.SaveOnChangeMonitorTriggerDataToDB(value, payload, LOG);
-                LOG.Debug(value?.Name + " SQLite data saved " + (success ? "successfully" : "unsuccesfully"));
+                var success = SQLiteDataExtension.SaveOnChangeMonitorTriggerDataToDB(provider, payload, LOG);
+                LOG.Debug(provider?.Name + " SQLite data saved " + (success ? "successfully" : "unsuccesfully"));
             }
             catch (Exception e)
             {
-                LOG.Warn($"Error in SaveToSQLite for '{value?.Name}'. Exception :: {e.Message}");
+                LOG.Warn($"Error in SaveToSQLite for '{provider?.Name}'. Exception :: {e.Message}");
             }
         }
 
         /// <summary>
         /// Saves execution details to local SQLITE
         /// </summary>
-        /// <param name="value"></param>
+        /// <param name="provider"></param>
         /// <param name="dataClassKey"></param>
         /// <param name="triggerModel"></param>
-        private void SaveExecutionDetailsToSQLite(IOnChangeTriggerDataCollection value, string dataClassKey, OnChangeTriggerDataClassModel triggerModel)
+        private void SaveExecutionDetailsToSQLite(IOnChangeTriggerDataCollection provider, string dataClassKey, OnChangeTriggerDataClassModel triggerModel)
         {
             try
             {
@@ -1001,20 +1001,20 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
                     return;
 
                 bool saveExecutionDetails = triggerModel?.SaveExecutionDetails ?? false;
-                LOG.Debug($"{value?.Name} :: {dataClassKey} :: allowed to save execution details in SQLite => {saveExecutionDetails}");
+                LOG.Debug($"{provider?.Name} :: {dataClassKey} :: allowed to save execution details in SQLite => {saveExecutionDetails}");
                 if (!saveExecutionDetails)
                     return;
 
                 // Execution time is local time, and the reason is always recorded as OnChange.
-                var data = new DataClassExecution { DataClassKey = dataClassKey, Name = value?.Name, ExecutionTime = DateTime.Now, ExecutionReason = ON_CHANGE_EXECUTION_VALUE, TableName = value?.DataTable?.GetSqliteDataTableAttribute()?.TableName };
+                var data = new DataClassExecution { DataClassKey = dataClassKey, Name = provider?.Name, ExecutionTime = DateTime.Now, ExecutionReason = ON_CHANGE_EXECUTION_VALUE, TableName = provider?.DataTable?.GetSqliteDataTableAttribute()?.TableName };
 
 
                 var success = typeof(DataClassExecution).GetSqliteDataTableAttribute()?.AddEvents(data) ?? false;
-                LOG.Debug($"{value?.Name} :: {dataClassKey} :: SQLite execution data saved " + (success ? "successfully" : "unsuccesfully"));
+                LOG.Debug($"{provider?.Name} :: {dataClassKey} :: SQLite execution data saved " + (success ? "successfully" : "unsuccesfully"));
             }
             catch (Exception e)
             {
-                LOG.Warn($"Error in SaveToSQLite for '{value?.Name}'. Exception :: {e.Message}");
+                LOG.Warn($"Error in SaveToSQLite for '{provider?.Name}'. Exception :: {e.Message}");
             }
         }
 

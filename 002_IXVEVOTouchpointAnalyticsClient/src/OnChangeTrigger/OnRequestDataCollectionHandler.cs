@@ -275,7 +275,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
 		/// Saves only when collection is still allowed and the class's SaveToSqlite flag is set; a
 		/// null model counts as not allowed.
 		/// </summary>
-		private void SaveToSQLite(IOnChangeTriggerDataCollection value, IEnumerable<DataClass> dc, OnChangeTriggerDataClassModel triggerModel)
+		private void SaveToSQLite(IOnChangeTriggerDataCollection provider, IEnumerable<DataClass> dc, OnChangeTriggerDataClassModel triggerModel)
 		{
 			try
 			{
@@ -283,17 +283,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.OnChangeTrigger
 					return;
 
 				bool isAllowed = triggerModel?.SaveToSqlite ?? false;
-				LOG.Debug($"{value?.Name} allowed to save data in SQLite => {isAllowed}");	
+				LOG.Debug($"{provider?.Name} allowed to save data in SQLite => {isAllowed}");	
 				//Using json converter
 				if (!isAllowed) return;
 
 				IEnumerable<JObject> jObjects = dc.ConvertListToJObject();
-				bool saved = SQLiteDataExtension.SaveOnChangeMonitorTriggerDataToDB(value, jObjects, LOG);
-				LOG.Debug($"{value?.Name} SQLite data saved {(saved ? "successfully" : "unsuccesfully")}");
+				bool saved = SQLiteDataExtension.SaveOnChangeMonitorTriggerDataToDB(provider, jObjects, LOG);
+				LOG.Debug($"{provider?.Name} SQLite data saved {(saved ? "successfully" : "unsuccesfully")}");
 			}
 			catch (Exception ex)
 			{
-				LOG.Warn($"Error in SaveToSQLite for '" + value?.Name + "'. Exception :: " + ex.Message);
+				LOG.Warn($"Error in SaveToSQLite for '" + provider?.Name + "'. Exception :: " + ex.Message);
 			}
 		}
 	}
