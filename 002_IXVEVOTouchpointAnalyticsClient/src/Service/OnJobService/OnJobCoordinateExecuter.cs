@@ -1278,15 +1278,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
 
                 // A missing row is only logged here. The non-empty jobId branch below then sends
                 // the data with an empty service key and has no row to update.
-                var jobresponsedatabase = JobServiceCachingBinManager.Instance?.GetIoTJobDesiredPayload(jobId);
+                var iotJobResponseTableEntry = JobServiceCachingBinManager.Instance?.GetIoTJobDesiredPayload(jobId);
 
-                if (jobresponsedatabase == null)
+                if (iotJobResponseTableEntry == null)
                 {
                     LOG.Debug("No table data found for id - " + jobId);
                 }
 
                 //In case of NONE (ONJOB_{serviceKey}), assigning empty string 
-                var jobType = jobresponsedatabase?.JobType ?? string.Empty;
+                var jobType = iotJobResponseTableEntry?.JobType ?? string.Empty;
 
                 foreach (var item in dataFilesCreated)
                 {
@@ -1326,8 +1326,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                             Payload = outerPayload,
                             IoTPayloadType = IoTPayloadType.GenericAction,
                             JobId = jobId,
-                            JobType = jobresponsedatabase?.JobType ?? string.Empty,
-                            ServiceKey = jobresponsedatabase?.JobServiceKey ?? string.Empty,
+                            JobType = iotJobResponseTableEntry?.JobType ?? string.Empty,
+                            ServiceKey = iotJobResponseTableEntry?.JobServiceKey ?? string.Empty,
                             ShouldCompress = jobServiceType.ShouldCompress,
                             State = IoTJobResponseStatus.FINISHED.ToString(),
                             Result = "Success"
@@ -1339,14 +1339,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                         #region Set job data model status to FINISHED after uploaded to sqs in case of pull data
                         var sqliteTable = typeof(IoTJobResponseTable).GetSqliteDataTableAttribute();
 
-                        IoTJobResponseTable updateEvent = jobresponsedatabase;
+                        IoTJobResponseTable updateEvent = iotJobResponseTableEntry;
                         if (updateEvent != null)
                         {
                             updateEvent.JobStatus = IoTJobResponseStatus.FINISHED;
 
                             var dataUpdateStatus = sqliteTable.UpdateEvents(updateEvent);
 
-                            LOG.Debug($"Data updated for '{jobresponsedatabase.JobId}' with status: {dataUpdateStatus}");
+                            LOG.Debug($"Data updated for '{iotJobResponseTableEntry.JobId}' with status: {dataUpdateStatus}");
                         }
 
                         #endregion
@@ -1447,10 +1447,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.OnJobService
                         }
                     }
 
-                    var jobresponsedatabase = JobServiceCachingBinManager.Instance?.GetIoTJobDesiredPayload(archivedData.JobId);
+                    var iotJobResponseTableEntry = JobServiceCachingBinManager.Instance?.GetIoTJobDesiredPayload(archivedData.JobId);
 
                     //In case of NONE (ONJOB_{serviceKey}), assigning empty string 
-                    var jobType = jobresponsedatabase?.JobType ?? string.Empty;
+                    var jobType = iotJobResponseTableEntry?.JobType ?? string.Empty;
 
                     JobServiceType jobServiceType = null;
 
