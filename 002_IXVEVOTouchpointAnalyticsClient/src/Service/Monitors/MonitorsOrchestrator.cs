@@ -341,7 +341,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                                         // configuration differs from the running one. When it is
                                         // true, the settings further below are switched over to
                                         // the new group.
-                                        uploadAll = Equals(monitorGroup, getCurrentMonitorGroup);
+                                        uploadAll = HasGroupChanged(monitorGroup, getCurrentMonitorGroup);
                                     }
 
                                     // The persistor is frozen and its run count reset before the
@@ -541,14 +541,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         }
 
         /// <summary>
-        /// The name is misleading: this returns true when the groups differ in any compared field.
+        /// Returns true when the groups differ in any compared field.
         /// The caller relies on that to decide whether to switch to the newly read group. A null
         /// current group, or an exception such as a null Description, yields false, which means no
         /// change.
         /// </summary>
-        private bool Equals(MonitorGroup prevObjMonitorGroup, MonitorGroup currObjMonitorGroup)
+        private bool HasGroupChanged(MonitorGroup prevObjMonitorGroup, MonitorGroup currObjMonitorGroup)
         {
-            bool isSameObj = false;
+            bool hasChanged = false;
 
             try
             {
@@ -564,13 +564,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                         || !prevObjMonitorGroup.TransferType.Equals(currObjMonitorGroup.TransferType)
                     )
                     {
-                        isSameObj = true;
+                        hasChanged = true;
                     }
                 }
             }
             catch (Exception) { }
 
-            return isSameObj;
+            return hasChanged;
         }
 
         private string GetStartSampleCollectionTime(PacketPersistor persistor)
