@@ -655,7 +655,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                     // The format string matches the stored start time layout, for example
                     // 20240101T103000.
                     if (!string.IsNullOrEmpty(startTime))
-                        monitorGroup.DateTime = TimeUtils.ParseDateTime(startTime, "yyyyMMddTHHmmss");
+                        monitorGroup.DateTime = TimeUtils.ParseDateTime(startTime, TimeUtils.DATE_TIME_FORMAT);
                     // EndTime is StartTime plus AggregationPeriod hours. Here AggregationPeriod is
                     // treated as hours, while the caller multiplies it by 60 to get minutes.
                     value = SetValues(new string[] { "StartTime", "EndTime" }
@@ -771,7 +771,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
         {
             //Create timer for one hour time interval to check retry folder and transfer it
             retryFolderScanTimer?.Dispose();
-            retryFolderScanTimer = new System.Timers.Timer(3600000) { AutoReset = true, Enabled = true }; // 1 hr
+            retryFolderScanTimer = new System.Timers.Timer(retryMonitorFolderTimer) { AutoReset = true, Enabled = true }; // 1 hr
             retryFolderScanTimer.Elapsed += new ElapsedEventHandler(MonitorRetryFolderWatcher);
         }
 

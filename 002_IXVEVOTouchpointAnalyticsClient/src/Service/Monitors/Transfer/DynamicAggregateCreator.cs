@@ -6,6 +6,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Security;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper;
+using IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Aggregation;
 using IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Helper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -241,9 +242,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                     statementsJObject = UpdateJObjectValue("I", value: ++instanceValue, statementsJObject);
                     statementsJObject = UpdateJObjectValue("1", value: obj.MonitorGroupName, statementsJObject);
 
-                    // With aggType 1 the timestamp comes per evaluation. With any other value,
+                    // With aggType Hour the timestamp comes per evaluation. With any other value,
                     // every evaluation shares the monitor's timestamp.
-                    if (aggType.Equals(1))
+                    if (aggType.Equals((int)AggregationType.Hour))
                     {
                         statementsJObject = UpdateJObjectValue("DT", obj.BindTimeStampData(evaluationCount, statementsJObject), statementsJObject);
                     }
@@ -335,7 +336,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                 instanceValue++;
             var monitorGroupJObject = new JObject()
             {
-                { "DT", monitorGroup.DateTime.ToString("yyyyMMddTHHmmss") },
+                { "DT", monitorGroup.DateTime.ToString(TimeUtils.DATE_TIME_FORMAT) },
                 { "V", monitorGroup.ClassVersion },
                 { "1", monitorGroup.Description },
                 { "2", monitorGroup.GroupVersion },
