@@ -214,17 +214,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.WindowsAppsRunningTime
                     runningInstance.Data.TimeRunning = processRunTime;
                     try
                     {
-                        WindowsAppsRunningTimeDataClassWrapper x;
+                        WindowsAppsRunningTimeDataClassWrapper existingInstance;
                         // Processes sharing an ImageName collapse into one entry that keeps the
                         // longest run time and counts every process. Times 30, 50, 40 give
                         // TimeRunning 50 and Instance 3.
-                        if (runningInstances.TryGetValue(runningInstance.Data.ImageName, out x))
+                        if (runningInstances.TryGetValue(runningInstance.Data.ImageName, out existingInstance))
                         {
-                            if (x.Data.TimeRunning < processRunTime)
+                            if (existingInstance.Data.TimeRunning < processRunTime)
                             {
-                                x.Data.TimeRunning = processRunTime;
+                                existingInstance.Data.TimeRunning = processRunTime;
                             }
-                            x.Data.Instance = x.Data.Instance + 1;
+                            existingInstance.Data.Instance = existingInstance.Data.Instance + 1;
 
                         }
                         else
