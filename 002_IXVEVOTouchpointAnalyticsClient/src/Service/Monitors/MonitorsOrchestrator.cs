@@ -162,7 +162,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                                 {
                                     foreach (var monitor in di.GetDirectories().Where(o => !lstMonitor.Contains(o.Name)).ToList())
                                     {
-                                        string monitorPath = Convert.ToString(monitor.FullName);
+                                        string monitorPath = monitor.FullName;
 
                                         if (IOHandler.DeleteFolder(monitorPath))
                                             LOG.Info($"Start Deleting MonitorFolder at path '{monitorPath}'");
@@ -327,7 +327,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                                 // Aggregation boundary reached. The persistor is frozen, the
                                 // finished window is handed to the aggregator in the background,
                                 // and the next boundary is scheduled.
-                                if ((Convert.ToInt64(sampleCollectTimeStamp.Ticks) >= Convert.ToInt64(aggUpdateTimeSpan.Ticks)) == true)
+                                if (sampleCollectTimeStamp.Ticks >= aggUpdateTimeSpan.Ticks)
                                 {
                                     bool uploadAll = false;
 
@@ -414,7 +414,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                                 // Sample time reached. Collection is skipped while the device is
                                 // restarting, resuming, or suspended for this monitor, but the
                                 // next sample time still moves forward.
-                                if ((Convert.ToInt64(sampleCollectTimeStamp.Ticks) >= Convert.ToInt64(sampleCollectionTimeSpan.Ticks)) == true)
+                                if (sampleCollectTimeStamp.Ticks >= sampleCollectionTimeSpan.Ticks)
                                 {
                                     if (!deviceInfoHelper.CanCollectDataOnRestartOrResume(monitorName))
                                     {
@@ -535,7 +535,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             }
             catch (Exception ex)
             {
-                string msg = string.Format("Error while saving packet for monitor [{0}] \nEx : {1}", monitorName, ex.Message);
                 LOG.Info(ex.Message);
             }
         }
@@ -705,8 +704,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             // cancelled, Wait throws an AggregateException. That exception is not an
             // OperationCanceledException, so it goes to the outer handler of
             // StartMonitorsOrchestrator.
-            Task task = Task.Delay(delaytime, tokenSource.Token);
-            task.Wait();
+            Task.Delay(delaytime, tokenSource.Token).Wait();
         }
 
         private int AddDelayInMillisec(int timeInMinutes, bool isNotAligned = false)
