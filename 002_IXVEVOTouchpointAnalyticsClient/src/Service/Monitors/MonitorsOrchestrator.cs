@@ -920,9 +920,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
             if (publisher == null)
                 return;
 
-            ProviderConfigResolverPublisher p = publisher as ProviderConfigResolverPublisher;
+            ProviderConfigResolverPublisher configResolver = publisher as ProviderConfigResolverPublisher;
 
-            if (p != null)
+            if (configResolver != null)
             {
                 try
                 {
@@ -941,7 +941,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                                 continue;
                             }
                             StringBuilder message = new StringBuilder();
-                            bool canCollectData = p.GetProviderAllowedToCollectData(currProvider, providersAllowedToCollectData, ref message);
+                            bool canCollectData = configResolver.GetProviderAllowedToCollectData(currProvider, providersAllowedToCollectData, ref message);
 
                             LOG.Debug($"[{currProvider.Name}][{currProvider.DataClassKey}] can collect Data..?? :: [{canCollectData}]");
                             LOG.Debug($"{message}");
@@ -1009,15 +1009,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                         }
                         catch (Exception ex)
                         {
-                            p.OnError(this, ex);
+                            configResolver.OnError(this, ex);
                         }
                     }
 
-                    p.OnCompleted(this);
+                    configResolver.OnCompleted(this);
                 }
                 catch (Exception ex)
                 {
-                    p.OnError(this, ex);
+                    configResolver.OnError(this, ex);
                 }
             }
             else
