@@ -467,7 +467,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                             }
 
                             // With SamplePeriod 0 the loop has no delay. This branch is not
-                            // reached from the shown entry, because that is guarded by
+                            // reached on entry, because the loop is only entered with
                             // SamplePeriod > 0.
                             if (monitorGroup.SamplePeriod == 0)
                             {

@@ -53,7 +53,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2
         }
 
         /// <summary>
-        /// Only walks _monitorGroups, which nothing shown here fills; groups loaded into
+        /// Only walks _monitorGroups, which nothing fills; groups loaded into
         /// _monitorGpV2Dic start through Notified instead.
         /// </summary>
         public void Begin()
