@@ -89,9 +89,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2
                         // the loop.
                         var providersAvailabilityDic = _loader.GetProvidersAvailableValue();
 
-                        var dcProviderGpV2Dic = _monitorGpV2Dic;
-
-                        foreach (var monitorGpV2Kvp in dcProviderGpV2Dic ?? Enumerable.Empty<KeyValuePair<string, MonitorGroupV2ProviderTask>>())
+                        foreach (var monitorGpV2Kvp in _monitorGpV2Dic ?? Enumerable.Empty<KeyValuePair<string, MonitorGroupV2ProviderTask>>())
                         {
                             // A failure in one group is reported to the resolver and the loop
                             // moves on, so the other groups are still evaluated.
@@ -278,9 +276,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.MonitorsV2
         /// </summary>
         public bool Stop()
         {
-            var dcProviderGpV2Dic = _monitorGpV2Dic;
-
-            foreach (var monitorGpV2Kvp in dcProviderGpV2Dic ?? Enumerable.Empty<KeyValuePair<string, MonitorGroupV2ProviderTask>>())
+            foreach (var monitorGpV2Kvp in _monitorGpV2Dic ?? Enumerable.Empty<KeyValuePair<string, MonitorGroupV2ProviderTask>>())
             {
                 try
                 {
