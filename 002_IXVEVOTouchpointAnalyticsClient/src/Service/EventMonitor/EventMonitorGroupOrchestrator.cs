@@ -137,7 +137,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor
             {
                 // Any failure aborts the remaining tasks; publishers after the failing one stay
                 // registered and the method returns false.
-                LOG.Debug((object)string.Format("Error :: {0}", (object)ex));
+                LOG.Debug(string.Format("Error :: {0}", ex));
             }
             return false;
         }
@@ -325,7 +325,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.EventMonitor
             }
             catch (Exception ex)
             {
-                LOG.Debug((object)string.Format("Error :: {0}", (object)ex));
+                LOG.Debug(string.Format("Error :: {0}", ex));
             }
             // True only when at least one subscriber matched the model.
             return monitorDic?.Count > 0;

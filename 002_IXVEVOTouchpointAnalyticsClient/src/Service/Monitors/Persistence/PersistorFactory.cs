@@ -70,11 +70,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Persistence
                 // Each saved file is expected to hold an "events" array whose items are objects
                 // keyed by monitor name; a missing "events" gives an empty string here and the
                 // second parse fails.
-                content = Convert.ToString(((JToken)jsonObj)["events"]);
+                content = Convert.ToString(jsonObj["events"]);
                 jsonObj = (JContainer)JToken.Parse(content);
                 if (jsonObj != null)
                 {
-                    foreach (JToken item in ((JToken)jsonObj).Children())
+                    foreach (JToken item in jsonObj.Children())
                     {
                         foreach (JProperty objMonitor in item.Children())
                         {

@@ -54,7 +54,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
             LOG.Debug("Starting to transfer aggregated content ");
             if (objectsToTransfer == null ||
                 objectsToTransfer.Item1 == null ||
-                string.IsNullOrEmpty(Convert.ToString(objectsToTransfer.Item2)))
+                string.IsNullOrEmpty(objectsToTransfer.Item2))
             {
                 return;
             }
