@@ -243,8 +243,7 @@ namespace TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Servic
                 newLine = WriteBasedOnEnvironmentSettings(newLine);
                 // The fourth argument is the hidden flag, as PersistLineInHiddenFile passes it.
                 // Plain lines are never hidden.
-                bool flag = FileSystemUtils.WriteLine(path, newLine, append, false);
-                return flag;
+                return FileSystemUtils.WriteLine(path, newLine, append, false);
             }
             catch (Exception ex)
             {
@@ -263,8 +262,7 @@ namespace TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Servic
                 // DeleteFile logs failures and does not throw, so the write is attempted anyway.
                 // If the write then fails, the previous content is already gone.
                 DeleteFile(path);
-                bool flag = FileSystemUtils.WriteLine(path, newLine, false, hidden);
-                return flag;
+                return FileSystemUtils.WriteLine(path, newLine, false, hidden);
             }
             catch (Exception ex)
             {
