@@ -19,7 +19,7 @@ namespace TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Servic
         /// <summary>
         /// Selects encryption (Write) or decryption (Read) in UseCryptoUtils.
         /// </summary>
-        private enum DecryptOperation
+        private enum CryptoOperation
         {
             Read,
             Write
@@ -275,15 +275,15 @@ namespace TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Servic
 
         private static string WriteBasedOnEnvironmentSettings(string value)
         {
-            return Process(DecryptOperation.Write, value);
+            return Process(CryptoOperation.Write, value);
         }
 
         private static string ReadBasedOnEnvironmentSettings(string value)
         {
-            return Process(DecryptOperation.Read, value);
+            return Process(CryptoOperation.Read, value);
         }
 
-        private static string Process(DecryptOperation operation, string value)
+        private static string Process(CryptoOperation operation, string value)
         {
             return UseCryptoUtils(operation, value);
             
@@ -295,14 +295,14 @@ namespace TouchpointAnalyticsClientService.Code.TouchpointAnalyticsClient.Servic
         /// <param name="operation">Operation (write/read)</param>
         /// <param name="value">Value to de/encrypt</param>
         /// <returns></returns>
-        private static string UseCryptoUtils(DecryptOperation operation, string value)
+        private static string UseCryptoUtils(CryptoOperation operation, string value)
         {
             switch (operation)
             {
-                case DecryptOperation.Write:
+                case CryptoOperation.Write:
                     return CryptoUtils.EncryptString(value);
 
-                case DecryptOperation.Read:
+                case CryptoOperation.Read:
                 // Any operation other than Write decrypts.
                 default:
                     return CryptoUtils.DecryptString(value);
