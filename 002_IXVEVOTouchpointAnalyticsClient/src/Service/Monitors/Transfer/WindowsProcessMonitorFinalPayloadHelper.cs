@@ -69,7 +69,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                     return new List<JToken>();
                 }
 
-                string inclueProperty = processIdentifier;
                 var processesAlreadyCollected = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 var alreadyCollectedLoopItems = processesCollected ?? new List<JToken>();
@@ -77,7 +76,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                 // several threads.
                 Parallel.ForEach(alreadyCollectedLoopItems, item =>
                 {
-                    var name = (item[inclueProperty]?.ToString() ?? string.Empty).Trim();
+                    var name = (item[processIdentifier]?.ToString() ?? string.Empty).Trim();
 
                     if (string.IsNullOrWhiteSpace(name))
                     {
@@ -92,10 +91,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
 
                 // The first loop has finished before this one starts, so reading the set here
                 // without a lock sees no concurrent writes.
-                var loopItems = _inputs;
-                Parallel.ForEach(loopItems ?? Enumerable.Empty<JToken>(), item =>
+                Parallel.ForEach(_inputs ?? Enumerable.Empty<JToken>(), item =>
                 {
-                    var name = (item[inclueProperty]?.ToString() ?? string.Empty).Trim();
+                    var name = (item[processIdentifier]?.ToString() ?? string.Empty).Trim();
 
                     // do not consider already collected process, avoid add duplication
                     if (processesAlreadyCollected.Contains(name))
@@ -193,19 +191,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                     .ToList();
 
                 int userIndex = 1;
-                foreach (JToken item2 in aggEventJObject)
+                foreach (JToken item in aggEventJObject)
                 {
                     // The count equals the list length, so every entry gets a positive rank and
                     // the -1 branch is not reached.
                     if (userIndex <= totalUserCount)
                     {
-                        item2[inclueProperty] = userIndex++;
+                        item[inclueProperty] = userIndex++;
                     }
                     else
                     { // for additional application limiting rank to -1.
-                        item2[inclueProperty] = -1;
+                        item[inclueProperty] = -1;
                     }
-                    agGEventJObjectList.Add(item2);
+                    agGEventJObjectList.Add(item);
                 }
             }
             catch (Exception e)
