@@ -191,7 +191,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
         {
             int firstInstanceValue = instanceValue;
             string newClassID = string.Empty;
-            ObjectCreator obj = null;
+            ObjectCreator savedMonitor = null;
             JObject statementsJObject = null;
             List<JObject> aggregationEvent = new List<JObject>();
 
@@ -214,23 +214,23 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
                     continue;
                 }
 
-                obj = new ObjectCreator(monitor);
+                savedMonitor = new ObjectCreator(monitor);
 
-                for (int evaluationCount = 0; evaluationCount < obj.NumberOfEvaluations; ++evaluationCount)
+                for (int evaluationCount = 0; evaluationCount < savedMonitor.NumberOfEvaluations; ++evaluationCount)
                 {
                     statementsJObject = new JObject();
-                    statementsJObject = obj.BindGroupKeyData(evaluationCount, statementsJObject);
-                    statementsJObject = obj.BindSampleCountKeyData(evaluationCount, statementsJObject);
+                    statementsJObject = savedMonitor.BindGroupKeyData(evaluationCount, statementsJObject);
+                    statementsJObject = savedMonitor.BindSampleCountKeyData(evaluationCount, statementsJObject);
 
-                    int numberOfStatistics = obj.GetNumberOfStatisticsForEvaluation(evaluationCount);
+                    int numberOfStatistics = savedMonitor.GetNumberOfStatisticsForEvaluation(evaluationCount);
 
                     for (int statisticsNumber = 0; statisticsNumber < numberOfStatistics; statisticsNumber++)
                     {
-                        int numberOfOperation = obj.GetNumberOfOperation(evaluationCount, statisticsNumber);
+                        int numberOfOperation = savedMonitor.GetNumberOfOperation(evaluationCount, statisticsNumber);
                         for (int operationCount = 0; operationCount < numberOfOperation; operationCount++)
                         {
-                            string attributeId = obj.GetAttributeId(evaluationCount, statisticsNumber, operationCount);
-                            var operationValue = obj.GetOperationValue(evaluationCount, statisticsNumber, operationCount);
+                            string attributeId = savedMonitor.GetAttributeId(evaluationCount, statisticsNumber, operationCount);
+                            var operationValue = savedMonitor.GetOperationValue(evaluationCount, statisticsNumber, operationCount);
 
                             // Attribute IDs that repeat within one evaluation make JObject.Add
                             // throw, which aborts the whole run.
@@ -240,19 +240,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors.Transfer
 
                     // Pre-increment, so the first new event gets the stored maximum plus one.
                     statementsJObject = UpdateJObjectValue("I", value: ++instanceValue, statementsJObject);
-                    statementsJObject = UpdateJObjectValue("1", value: obj.MonitorGroupName, statementsJObject);
+                    statementsJObject = UpdateJObjectValue("1", value: savedMonitor.MonitorGroupName, statementsJObject);
 
                     // With aggType Hour the timestamp comes per evaluation. With any other value,
                     // every evaluation shares the monitor's timestamp.
                     if (aggType.Equals((int)AggregationType.Hour))
                     {
-                        statementsJObject = UpdateJObjectValue("DT", obj.BindTimeStampData(evaluationCount, statementsJObject), statementsJObject);
+                        statementsJObject = UpdateJObjectValue("DT", savedMonitor.BindTimeStampData(evaluationCount, statementsJObject), statementsJObject);
                     }
                     else
                     {
-                        statementsJObject = UpdateJObjectValue("DT", obj.Timestamp, statementsJObject);
+                        statementsJObject = UpdateJObjectValue("DT", savedMonitor.Timestamp, statementsJObject);
                     }
-                    newClassID = obj.GetEvaluationClassId(evaluationCount);
+                    newClassID = savedMonitor.GetEvaluationClassId(evaluationCount);
 
                     // The class ID becomes the wrapping property name instead, so it is dropped
                     // from the event body.
