@@ -629,8 +629,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                 var nextRunTime = DateTime.Now;
                 // isNotAligned is kept per monitor task, and while its group uses NotAligned, its
                 // schedules fall back to "now plus N minutes" instead of clock-aligned boundaries.
-                int delayAddup = AddDelayInMillisec(minutes, isNotAligned.Value);
-                return nextRunTime.AddMilliseconds(delayAddup);
+                return nextRunTime.AddMilliseconds(AddDelayInMillisec(minutes, isNotAligned.Value));
             }
             catch (Exception)
             {
