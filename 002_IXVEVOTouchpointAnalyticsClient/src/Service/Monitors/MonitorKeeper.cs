@@ -155,8 +155,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service.Monitors
                 return null;
             }
 
-            // Files are read decrypted, yet Save passes plain JSON to PersistText; the false
-            // argument there may control this.
+            // Files are read decrypted: PersistText encrypts the plain JSON that Save passes.
             var aggContent = IOHandler.ReadEncryptedContent(aggFilePathToParse);
 
             if (string.IsNullOrEmpty(aggContent))
