@@ -397,7 +397,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
 
         /// <summary>
         /// Attaching the same listeners again as InitLocalConfig relies on Attach tolerating
-        /// duplicates; that behaviour is not shown here.
+        /// duplicates.
         /// </summary>
         private void InitCloudConfig()
         {
